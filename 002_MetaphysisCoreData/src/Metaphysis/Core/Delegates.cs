@@ -1,0 +1,3 @@
+namespace Metaphysis.Core {
+    public delegate void ActionDelegate();
+}

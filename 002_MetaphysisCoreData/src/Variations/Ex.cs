@@ -1,0 +1,30 @@
+namespace Metaphysis.Core.Data.Variations {
+    public class Ex : VariationBase {
+        #region Constructor
+        public Ex() {
+        }
+        #endregion
+
+        #region Members
+        #endregion
+
+        #region Functions
+        public override void Prepare() {
+        }
+        public override void Calculate(double x, double y, ref double sum_x, ref double sum_y) {
+            var r = sqrt(x * x + y * y);
+            var a = atan2(y, x);
+
+            // The point at the origin adds nothing, so both sums stay unchanged.
+            if (r == 0) {
+                return;
+            }
+            // x uses the sine of a+r and y the cosine of a-r; each is cubed.
+            var tmp_sx = sin(a + r); // Used (a+r) here because they only share (sin)
+            var tmp_cy = cos(a - r); // Used (a-r) here because they only share (cos) 
+            sum_x += vvar * (r * tmp_sx * tmp_sx * tmp_sx);
+            sum_y += vvar * (r * tmp_cy * tmp_cy * tmp_cy);
+        }
+        #endregion
+    }
+}
