@@ -13,6 +13,15 @@ namespace Metaphysis.Logging
     Warning = 0x0002,
     Error = 0x0004,
     Fatal = 0x0008,
+    Info = Notice,
+    Debug = Notice,
+    Low = Notice,
+    Regular = Notice,
+    Verbose = Notice,
+    Medium = Warning,
+    High = Error,
+    Critical = Fatal,
+    AbortRenderProcess = Fatal,
   };
 
   public enum MessageOutputTarget
@@ -32,7 +41,8 @@ namespace Metaphysis.Logging
   {
     Silent = 0x0008,
     Default = 0x000E,
-    Verbose = 0x000F
+    Verbose = 0x000F,
+    Debug = Verbose
   };
 
 
