@@ -546,10 +546,10 @@ namespace Metaphysis.Core.Data
         /// <param name="flame">The flame to add</param>
         public static void Save(string fileName, MetaphysisFlame flame)
         {            
-            // Save appends by reading the whole library back in and rewriting it; if the file does
-            // not exist or cannot be parsed, the exception escapes and nothing is written.
+            // Save appends by reading the whole library back in and rewriting it; a missing file
+            // starts an empty library, and one that cannot be parsed lets the exception escape.
             FlameLibraryBase lib = new ApophysisFlameLibrary();
-            lib.Open(fileName);
+            if (File.Exists(fileName)) lib.Open(fileName); else lib.Close();
             String data = "<flames name=\"" + Helpers.CleanString(lib.DocumentName) + "\">\n";
             foreach (MetaphysisFlame m in lib.Flames)
                 data += m.ToXML(true);
@@ -691,6 +691,7 @@ namespace Metaphysis.Core.Data
                         layer.Gamma = v;
                         break;
                     case "gamma_treshold":
+                    case "gamma_threshold":
                         ParseDoubleScalar(attribute.Value, out v);
                         layer.GammaTreshold = v;
                         break;

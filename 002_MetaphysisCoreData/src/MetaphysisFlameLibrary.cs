@@ -256,6 +256,7 @@ namespace Metaphysis.Core.Data {
                                 layer.Gamma = d;
                                 break;
                             case "gamma_treshold":
+                            case "gamma_threshold":
                                 ParseDoubleScalar(att.Value, out d);
                                 layer.GammaTreshold = d;
                                 break;

@@ -626,16 +626,16 @@ namespace Metaphysis.Core.Data
                 if (!Helpers.TryExecute(() =>
                 {
                     cdataz = (string)System.Windows.Clipboard.GetData(System.Windows.DataFormats.Text);
-                    // Any error while reading or decompressing ends the paste, so plain text whose
-                    // decompression throws is never tried as XML.
-                    cdata = Compression.Decompress(cdataz);
                 })) { isApophysisFormat = false; xml = ""; return false; }
+                // Plain text fails to decompress and leaves cdata empty, so it is parsed as XML
+                // by the fallback below.
+                Helpers.TryExecute(() => { cdata = Compression.Decompress(cdataz); });
 
                 parsingAction = () => { doc.LoadXml(cdata); };
                 if (!Helpers.TryExecute(parsingAction))
                 {
-                    // Decompression gave text that will not load as XML, so the raw clipboard text
-                    // is parsed instead.
+                    // Decompression failed or gave text that will not load as XML, so the raw
+                    // clipboard text is parsed instead.
                     cdata = cdataz;
                     if (!Helpers.TryExecute(parsingAction)) { isApophysisFormat = false; xml = ""; return false; }
                 }

@@ -132,6 +132,7 @@ namespace Metaphysis.Core.Data.Customization
 			
 			// Release the previously created object, if any
 			_assembly = null;
+			_localInstance = null;
 			
 			// Compile
 			CSharpCodeProvider codeProvider = new CSharpCodeProvider();
@@ -180,8 +181,8 @@ namespace Metaphysis.Core.Data.Customization
 		public bool HasSuccessfullyCompiled { get { return _assembly != null; } }
 		
 		/// <summary>
-		/// Creates the instance on first use and returns the same object afterwards, so Load and
-		/// Unload register and unregister the same instance.
+		/// Creates the instance on first use and returns the same object until the next Compile, so
+		/// Load and Unload register and unregister the same instance.
 		/// </summary>
 		public object GetInstance()
 		{
