@@ -193,15 +193,15 @@ namespace Metaphysis.Core.Renderer
         }
 
             /// <summary>
-            /// Source-over for premultiplied colour: b's colour plus a's weighted by 1 - b alpha.
+            /// Source-over: b's colour weighted by b alpha plus a's weighted by 1 - b alpha.
             /// The result alpha is b.a + (1 - b.a)*a.a.
             /// </summary>
             internal static Vector4 ComposeNormal(Vector4 a, Vector4 b)
             {
                 return new Vector4(
                         b.z * b.w + (1 - b.z) * a.w,
-                        b.x * b.w + (1 - b.z) * a.x,
-                        b.y * b.w + (1 - b.z) * a.y,
+                        b.z * b.x + (1 - b.z) * a.x,
+                        b.z * b.y + (1 - b.z) * a.y,
                         b.z * (1) + (1 - b.z) * a.z
                     );
             }
@@ -354,8 +354,8 @@ namespace Metaphysis.Core.Renderer
             {
                 return new Vector4(
                     Math.Abs(b.w * a.z - a.w * b.z) + a.w * (1 - b.z) + b.w * (1 - a.z),
-                    Math.Abs(b.w * a.z - a.x * b.z) + a.x * (1 - b.z) + b.x * (1 - a.z),
-                    Math.Abs(b.w * a.z - a.y * b.z) + a.y * (1 - b.z) + b.y * (1 - a.z),
+                    Math.Abs(b.x * a.z - a.x * b.z) + a.x * (1 - b.z) + b.x * (1 - a.z),
+                    Math.Abs(b.y * a.z - a.y * b.z) + a.y * (1 - b.z) + b.y * (1 - a.z),
                     a.z + b.z - a.z * b.z
                     );
             }
