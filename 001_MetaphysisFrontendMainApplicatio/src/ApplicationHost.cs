@@ -48,7 +48,8 @@ namespace Metaphysis.Frontend.MainApplication
             // Logging must be configured before the first Log call, or the early startup messages
             // would not reach the file and console.
             MetaphysisLog.SetVerbosity(Verbosity.Debug);
-            MetaphysisLog.SetOutputTarget(MessageOutputTarget.File | MessageOutputTarget.Console);
+            MetaphysisLog.SetOutputTarget(MessageOutputTarget.File | MessageOutputTarget.Console | MessageOutputTarget.ObservableCollection);
+            MetaphysisLog.SetCollection(Global.GlobalLogStream, System.Windows.Threading.Dispatcher.CurrentDispatcher);
 
             MetaphysisLog.Log(MessageImportance.Info, "Initializion of GUI has started with following flags: " + logRenderSettings);
 
@@ -85,7 +86,7 @@ namespace Metaphysis.Frontend.MainApplication
                     case ".procpalette":
                         break;
                     case ".variation":
-                        if (!ModuleManager.InitVariation(file.FullName, ref extendedMessage))
+                        if (!ModuleManager.InitVariation(file.FullName, out extendedMessage))
                         {
                             didError = true;
                             // The name shown is the file name without its extension, e.g.

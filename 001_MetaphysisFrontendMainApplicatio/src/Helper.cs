@@ -111,7 +111,7 @@ namespace Metaphysis.Frontend.MainApplication
 
 		public static void UpdatePreview(MetaphysisFlame flame)
 		{
-			
+			RootWindow.FlameBrowser.RenderPreview(flame);
 		}
 
 		public static void UpdateAllPreviews(MetaphysisFlame metaphysisFlame)
@@ -140,7 +140,7 @@ namespace Metaphysis.Frontend.MainApplication
 			{
 				case "metaphysis":
 					return typeof(MetaphysisFlameLibrary);
-				case "*flame":
+				case "flame":
 				case "flam3":
 				case "flam4":
 					return typeof(ApophysisFlameLibrary);

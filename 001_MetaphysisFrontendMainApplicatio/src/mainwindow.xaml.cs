@@ -2,7 +2,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Metaphysis.Core.Data;
 using Metaphysis.Core.Renderer;
-using Metaphysis.Ext;
 using Metaphysis.Frontend.MainApplication.Helpers;
 using System.Windows.Extensions;
 using System.Windows.Media;
@@ -360,7 +359,11 @@ namespace Metaphysis.Frontend.MainApplication
 
         protected void NewFlame()
         {
-            ;
+            FlameBrowser.Library = new MetaphysisFlameLibrary();
+            FlameBrowser.AssignedFlameIndex = 0;
+            this.Editor.AssignedFlame = FlameBrowser.AssignedFlame;
+            Global.CurrentOpenFile = null;
+            FlameBrowser.GenerateThumbnails();
         }
 
         protected void OpenFlame(string fileName)
@@ -377,7 +380,7 @@ namespace Metaphysis.Frontend.MainApplication
         {
             get
             {
-                return (Global.DetectedTheme == Theme.VisualStylesEnabled) &&
+                return (Global.DetectedTheme == GlobalTheme.Aero) &&
                        (Helpers.GlassHelper.TestForGlassAbility());
             }
         }

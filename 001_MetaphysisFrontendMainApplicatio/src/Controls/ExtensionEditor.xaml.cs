@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Collections.Generic;
 using Metaphysis.Core.Data.Customization;
-using Metaphysis.Commons;
 
 namespace Metaphysis.Frontend.MainApplication.Controls
 {
@@ -170,7 +169,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 					{
 						// The error text separates entries with '|', which is turned into one line
 						// per error for the message box.
-						if (!ModuleManager.InitVariation(this._loadedVariation, ref errors))
+						if (!ModuleManager.InitVariation(this._loadedVariation, out errors))
 							Global.ShowMessage("Cannot load variation \"" + this._loadedVariation.InternalName + "\" because of the following error(s):\n" + errors.Replace("|", "\n"), MessageBoxImage.Exclamation);
 						else
 							Global.ShowMessage("The compilation succeeded.");

@@ -1,4 +1,3 @@
-using Metaphysis.Ext;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
