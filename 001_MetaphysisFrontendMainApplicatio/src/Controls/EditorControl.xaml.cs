@@ -64,6 +64,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 			TriangleEditor.RaisedGlobalChange += OnTriangleEditorEnvironmentChanged;
 			
 			VariationEditor.SelectedTransformChanged += OnVariationEditorSelectionChanged;
+			VariationEditor.CoefficientsChanged += OnVariationEditorDataChanged;
 		}
 
 		/// <summary>

@@ -549,8 +549,40 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             }
         }
 
+        /// <summary>
+        /// While a camera slider moves, a copy of the flame with the slider's value is previewed.
+        /// The layer itself changes on mouse up.
+        /// </summary>
         private void OnCameraLivePreview(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
+            if ((this._currentLayer == null) || this._doNotPreview)
+            {
+                return;
+            }
+            int index = this._currentLayer.Flame.Layers.IndexOf(this._currentLayer);
+            if (index < 0)
+            {
+                return;
+            }
+            MetaphysisFlame flame = this._currentLayer.Flame.Clone();
+            MetaphysisLayer layer = flame.Layers[index];
+            if ((sender == this.X0) || (sender == this.Y0))
+            {
+                layer.Center = new Point(this.X0.Value, this.Y0.Value);
+            }
+            else if (sender == this.Scale)
+            {
+                layer.Scale = this.Scale.Value;
+            }
+            else if (sender == this.Rotate)
+            {
+                layer.Rotate = this.Rotate.Value;
+            }
+            else if (sender == this.Zoom)
+            {
+                layer.Zoom = this.Zoom.Value;
+            }
+            this.LivePreview(flame);
         }
 
         [DebuggerNonUserCode]

@@ -154,6 +154,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         bool _toolbarVisibility = true;
 
         CoefficientGroup _menuItemGroupContext;
+        double[] _copiedCoefficients;
 
         #endregion
 
@@ -1659,11 +1660,30 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             LocalAnnounceUpdateProperties ();
         }
 
+        /// <summary>
+        /// Keeps the triangle's six coefficients for a later paste onto any triangle.
+        /// </summary>
         internal void CopyTransformAction (CoefficientGroup g)
         {
+            if (g == null)
+                return;
+
+            _copiedCoefficients = new double[] { g.A, g.B, g.C, g.D, g.E, g.F };
         }
         internal void PasteTransformAction (CoefficientGroup g)
         {
+            if (g == null || _copiedCoefficients == null)
+                return;
+
+            g.A = _copiedCoefficients[0];
+            g.B = _copiedCoefficients[1];
+            g.C = _copiedCoefficients[2];
+            g.D = _copiedCoefficients[3];
+            g.E = _copiedCoefficients[4];
+            g.F = _copiedCoefficients[5];
+
+            LocalAnnounceUpdateProperties ();
+            WritePropertiesOfSingleTransformToLayer (g);
         }
 
         internal void HFlipTransformAction (CoefficientGroup g)
@@ -1755,20 +1775,75 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             LocalAnnounceUpdateProperties ();
         }
 
+        /// <summary>
+        /// The world actions move every triangle of the layer about the grid origin, so the
+        /// offset (C, F) turns or mirrors together with the axes.
+        /// </summary>
         internal void LRotateEditorAction ()
         {
+            RotateWorld (Math.PI / 2);
         }
 
         internal void RRotateEditorAction ()
         {
+            RotateWorld (-Math.PI / 2);
         }
 
         internal void HFlipEditorAction ()
         {
+            foreach (CoefficientGroup g in LayerTriangleGroups ()) {
+                g.A = -g.A;
+                g.B = -g.B;
+                g.C = -g.C;
+                WritePropertiesOfSingleTransformToLayer (g);
+            }
+
+            LocalAnnounceUpdateProperties ();
         }
 
         internal void VFlipEditorAction ()
         {
+            foreach (CoefficientGroup g in LayerTriangleGroups ()) {
+                g.D = -g.D;
+                g.E = -g.E;
+                g.F = -g.F;
+                WritePropertiesOfSingleTransformToLayer (g);
+            }
+
+            LocalAnnounceUpdateProperties ();
+        }
+
+        private void RotateWorld (double angle)
+        {
+            double cos = Math.Cos (angle);
+            double sin = Math.Sin (angle);
+            foreach (CoefficientGroup g in LayerTriangleGroups ()) {
+                double a = g.A, b = g.B, c = g.C;
+                double d = g.D, e = g.E, f = g.F;
+
+                // The (A, D) and (B, E) columns and the origin (C, F) turn alike.
+                g.A = cos * a - sin * d;
+                g.D = sin * a + cos * d;
+                g.B = cos * b - sin * e;
+                g.E = sin * b + cos * e;
+                g.C = cos * c - sin * f;
+                g.F = sin * c + cos * f;
+                WritePropertiesOfSingleTransformToLayer (g);
+            }
+
+            LocalAnnounceUpdateProperties ();
+        }
+
+        /// <summary>
+        /// The groups of the layer's transforms, without their post transforms.
+        /// </summary>
+        private List<CoefficientGroup> LayerTriangleGroups ()
+        {
+            List<CoefficientGroup> groups = new List<CoefficientGroup> ();
+            foreach (CoefficientGroup g in CoefficientGroups)
+                if (!g.Location.IsPostTransform)
+                    groups.Add (g);
+            return groups;
         }
 
         internal void ResetEditorAction ()

@@ -149,7 +149,7 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
             map.Clear();
 
             // Turns the highest index into a count of entries, e.g. indices 0..399 give 400.
-            count++;
+            count = Math.Max(index, count) + 1;
 
             // only 1024 colors supported by the default handler, UFO offsets as a workaround so the entire gradient can be used, despite the 1024 colors limit
             for (int i = 0; i < Math.Min(1024, count); i++) {
