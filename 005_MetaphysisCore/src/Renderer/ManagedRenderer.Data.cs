@@ -82,7 +82,8 @@ namespace Metaphysis.Core.Renderer
 
             MetaphysisColorMap colorMap = _currentLayer.ColorMap;
             colorCount = colorMap.Count;
-            colors = new byte[colorCount, 3];
+            // A layer without a palette (a new blank flame's) plots black.
+            colors = new byte[Math.Max(colorCount, 1), 3];
             for (int i = 0; i < colorCount; i++)
             {
                 colors[i, 0] = colorMap[i].R;
