@@ -1781,69 +1781,47 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         /// </summary>
         internal void LRotateEditorAction ()
         {
-            RotateWorld (Math.PI / 2);
+            MapWorld (Math.Cos (Math.PI / 2), -Math.Sin (Math.PI / 2), Math.Sin (Math.PI / 2), Math.Cos (Math.PI / 2));
         }
 
         internal void RRotateEditorAction ()
         {
-            RotateWorld (-Math.PI / 2);
+            MapWorld (Math.Cos (-Math.PI / 2), -Math.Sin (-Math.PI / 2), Math.Sin (-Math.PI / 2), Math.Cos (-Math.PI / 2));
         }
 
         internal void HFlipEditorAction ()
         {
-            foreach (CoefficientGroup g in LayerTriangleGroups ()) {
-                g.A = -g.A;
-                g.B = -g.B;
-                g.C = -g.C;
-                WritePropertiesOfSingleTransformToLayer (g);
-            }
-
-            LocalAnnounceUpdateProperties ();
+            MapWorld (-1, 0, 0, 1);
         }
 
         internal void VFlipEditorAction ()
         {
-            foreach (CoefficientGroup g in LayerTriangleGroups ()) {
-                g.D = -g.D;
-                g.E = -g.E;
-                g.F = -g.F;
-                WritePropertiesOfSingleTransformToLayer (g);
-            }
-
-            LocalAnnounceUpdateProperties ();
-        }
-
-        private void RotateWorld (double angle)
-        {
-            double cos = Math.Cos (angle);
-            double sin = Math.Sin (angle);
-            foreach (CoefficientGroup g in LayerTriangleGroups ()) {
-                double a = g.A, b = g.B, c = g.C;
-                double d = g.D, e = g.E, f = g.F;
-
-                // The (A, D) and (B, E) columns and the origin (C, F) turn alike.
-                g.A = cos * a - sin * d;
-                g.D = sin * a + cos * d;
-                g.B = cos * b - sin * e;
-                g.E = sin * b + cos * e;
-                g.C = cos * c - sin * f;
-                g.F = sin * c + cos * f;
-                WritePropertiesOfSingleTransformToLayer (g);
-            }
-
-            LocalAnnounceUpdateProperties ();
+            MapWorld (1, 0, 0, -1);
         }
 
         /// <summary>
-        /// The groups of the layer's transforms, without their post transforms.
+        /// Applies the 2x2 map (m11 m12; m21 m22) about the grid origin to every triangle of the
+        /// layer, post transforms aside: the (A, D) and (B, E) columns and the origin (C, F) alike.
         /// </summary>
-        private List<CoefficientGroup> LayerTriangleGroups ()
+        private void MapWorld (double m11, double m12, double m21, double m22)
         {
-            List<CoefficientGroup> groups = new List<CoefficientGroup> ();
-            foreach (CoefficientGroup g in CoefficientGroups)
-                if (!g.Location.IsPostTransform)
-                    groups.Add (g);
-            return groups;
+            foreach (CoefficientGroup g in CoefficientGroups) {
+                if (g.Location.IsPostTransform)
+                    continue;
+
+                double a = g.A, b = g.B, c = g.C;
+                double d = g.D, e = g.E, f = g.F;
+
+                g.A = m11 * a + m12 * d;
+                g.D = m21 * a + m22 * d;
+                g.B = m11 * b + m12 * e;
+                g.E = m21 * b + m22 * e;
+                g.C = m11 * c + m12 * f;
+                g.F = m21 * c + m22 * f;
+                WritePropertiesOfSingleTransformToLayer (g);
+            }
+
+            LocalAnnounceUpdateProperties ();
         }
 
         internal void ResetEditorAction ()
