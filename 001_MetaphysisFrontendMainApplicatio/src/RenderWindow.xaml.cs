@@ -4,7 +4,8 @@ using System.Windows;
 namespace Metaphysis.Frontend.MainApplication
 {
 	/// <summary>
-	/// Holds a RenderingControl on its own; closes when the control is closed or has rendered.
+	/// Holds a RenderingControl on its own; closes when the control is closed while nothing
+	/// renders, else once the item has rendered and saved its image.
 	/// </summary>
 	public partial class RenderWindow : Window
 	{
@@ -15,7 +16,11 @@ namespace Metaphysis.Frontend.MainApplication
 
 		private void OnRenderingControlClosed(object sender, EventArgs e)
 		{
-			Close();
+			var item = RenderingControl.AssignedItem;
+			if (item != null && item.IsRendering)
+				item.Rendered += (s, a) => Close();
+			else
+				Close();
 		}
 	}
 }

@@ -256,7 +256,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 		}
 
 		/// <summary>
-		/// Raised by the Close button and after a successful render.
+		/// Raised by the Close button and once a render has started.
 		/// </summary>
 		public event EventHandler Closed;
 	}

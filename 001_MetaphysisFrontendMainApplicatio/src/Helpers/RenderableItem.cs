@@ -168,9 +168,14 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
       return TargetFileName;
     }
 
+    /// <summary>
+    /// Raised once a render has completed and its image has been saved or declined.
+    /// </summary>
+    public event EventHandler Rendered;
+
     public void Render() {
-      // A new helper is made on every call; events are raised on the root window dispatcher.
-      _renderer = new AsyncLayerRenderingHelper(Flame, RenderWidth, RenderHeight, Flame.Quality, Global.RootWindow.Dispatcher);
+      // A new helper is made on every call; events are raised on the item's own dispatcher.
+      _renderer = new AsyncLayerRenderingHelper(Flame, RenderWidth, RenderHeight, Flame.Quality, Dispatcher);
 
       _renderer.OnBegin += (s, e) => {
         StatusText = "Rendering...";
@@ -199,6 +204,9 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
           // Cleared so the next render from this item saves without asking.
           _wasCancelled = false;
         }
+
+        if (Rendered != null)
+          Rendered(this, EventArgs.Empty);
       };
 
       _renderer.Start();

@@ -200,6 +200,11 @@ namespace Metaphysis.Core.Renderer
                             continue;
                         }
                     }
+                    else
+                    {
+                        // Pixels with no hits are fully transparent too, and are skipped alike.
+                        continue;
+                    }
                     try
                     {
                         if (highColorRatio > 0)

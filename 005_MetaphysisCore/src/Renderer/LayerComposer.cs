@@ -277,27 +277,27 @@ namespace Metaphysis.Core.Renderer
             internal static Vector4 ComposeHardLight(Vector4 a, Vector4 b)
             {
                 return new Vector4(
-                    (2 * a.w < a.z ?
+                    (2 * b.w < b.z ?
                     2 * a.w * b.w +
                     a.w * (1 - b.z) + b.w * (1 - a.z) :
 
-                    a.z * a.w - 2 * (b.z - b.w) * (a.z - a.w) +
+                    a.z * b.z - 2 * (b.z - b.w) * (a.z - a.w) +
                     a.w * (1 - b.z) + b.w * (1 - a.z))
                     ,
 
-                    (2 * a.x < a.z ?
+                    (2 * b.x < b.z ?
                     2 * a.x * b.x +
                     a.x * (1 - b.z) + b.x * (1 - a.z) :
 
-                    a.z * a.x - 2 * (b.z - b.x) * (a.z - a.x) +
+                    a.z * b.z - 2 * (b.z - b.x) * (a.z - a.x) +
                     a.x * (1 - b.z) + b.x * (1 - a.z))
                     ,
 
-                    (2 * a.y < a.z ?
+                    (2 * b.y < b.z ?
                     2 * a.y * b.y +
                     a.y * (1 - b.z) + b.y * (1 - a.z) :
 
-                    a.z * a.y - 2 * (b.z - b.y) * (a.z - a.y) +
+                    a.z * b.z - 2 * (b.z - b.y) * (a.z - a.y) +
                     a.y * (1 - b.z) + b.y * (1 - a.z))
                     ,
                     
@@ -312,7 +312,7 @@ namespace Metaphysis.Core.Renderer
                     2 * a.w * b.w +
                     a.w * (1 - b.z) + b.w * (1 - a.z) :
 
-                    a.z * a.w - 2 * (b.z - b.w) * (a.z - a.w) +
+                    a.z * b.z - 2 * (b.z - b.w) * (a.z - a.w) +
                     a.w * (1 - b.z) + b.w * (1 - a.z))
                     ,
 
@@ -320,7 +320,7 @@ namespace Metaphysis.Core.Renderer
                     2 * a.x * b.x +
                     a.x * (1 - b.z) + b.x * (1 - a.z) :
 
-                    a.z * a.x - 2 * (b.z - b.x) * (a.z - a.x) +
+                    a.z * b.z - 2 * (b.z - b.x) * (a.z - a.x) +
                     a.x * (1 - b.z) + b.x * (1 - a.z))
                     ,
 
@@ -328,7 +328,7 @@ namespace Metaphysis.Core.Renderer
                     2 * a.y * b.y +
                     a.y * (1 - b.z) + b.y * (1 - a.z) :
 
-                    a.z * a.y - 2 * (b.z - b.y) * (a.z - a.y) +
+                    a.z * b.z - 2 * (b.z - b.y) * (a.z - a.y) +
                     a.y * (1 - b.z) + b.y * (1 - a.z))
                     ,
                     

@@ -553,7 +553,7 @@ namespace Metaphysis.Core.Renderer
             double scalingFactor = _bufferSize.u / sizeX; //taking into the account scaling lowered the rendering dimentions to fit into the window
             // Points plotted per buffer cell, corrected by the ratio of buffer width to the
             // flame's width. The 20 unplotted warm-up iterations are subtracted.
-            return ((_iterationsDone * _numThreadsAssigned) - 20.0) / (_bufferSize.u * _bufferSize.v * scalingFactor);
+            return (_iterationsDone - 20.0) / (_bufferSize.u * _bufferSize.v * scalingFactor);
         }
 
         /// <summary>
@@ -825,8 +825,8 @@ namespace Metaphysis.Core.Renderer
             // below as well.
             double anggl = -rotate * Math.PI / 180.0;
             // Half the visible width in flame units, which shrinks as scale or zoom grows.
-            double left = (double)_bufferSize.u / (_scale * zvar);
-            double top = (double)_bufferSize.v / (_scale * zvar);
+            double left = (double)_frameSize.u / (_scale * zvar);
+            double top = (double)_frameSize.v / (_scale * zvar);
             double sinv = Math.Sin(anggl);
             double cosv = Math.Cos(anggl);
             double cenx = (double)center.X;
@@ -884,9 +884,9 @@ namespace Metaphysis.Core.Renderer
                 for (int f = 0; f < numvars[transformIndex]; f++)
                     varnumProc[transformIndex, f]((double)r, (double)u, ref vx, ref vy);
 
-                //apply the final transform
-                double finalX = vx;
-                double finalY = vy;
+                //apply the final transform; its variations replace the point
+                double finalX = finalVariationsCount > 0 ? 0 : vx;
+                double finalY = finalVariationsCount > 0 ? 0 : vy;
                 double fx = finalCoefs[0] * vx + finalCoefs[1] * vy + finalCoefs[2];
                 double fy = finalCoefs[3] * vx + finalCoefs[4] * vy + finalCoefs[5];
                 for (int l = 0; l < finalVariationsCount; l++)
