@@ -264,18 +264,17 @@ namespace Metaphysis.Core.Data
                 vy = 0;
                 vz = 0;
                 try{
-                   // double.Parse uses the current culture here, unlike ParseDoubleScalar, so on a
-                   // comma-decimal locale "0.5" may fail and leave the colour black.
-                   double x = double.Parse(s[0]);
-                   double y = double.Parse(s[1]);
-                   double z = double.Parse(s[2]);
+                   double x, y, z;
+                   ParseDoubleScalar(s[0], out x);
+                   ParseDoubleScalar(s[1], out y);
+                   ParseDoubleScalar(s[2], out z);
                 
-                   // Scales 0..1 to 0..255 by truncation, so 0.5 becomes 127, not 128. Values
-                   // outside 0..1 are cast without clamping, so the result is not reliably limited
-                   // to the byte range.
-                   vx = (byte)(255 * x);
-                   vy = (byte)(255 * y);
-                   vz = (byte)(255 * z);                
+                   // Scales 0..1 to 0..255 with rounding, so 0.5 becomes 128. Values outside 0..1
+                   // are cast without clamping, so the result is not reliably limited to the byte
+                   // range.
+                   vx = (byte)Math.Round(255 * x);
+                   vy = (byte)Math.Round(255 * y);
+                   vz = (byte)Math.Round(255 * z);                
                 }
                 catch(Exception e){ if (e != null) e = null; } //Silently skip invalid values
             }
@@ -721,7 +720,7 @@ namespace Metaphysis.Core.Data
                 if (node2.Name.ToLower() == "xform")
                 {
                     TransformObject t = ParseTransform(node2, layer);
-                    if (t != null) layer.AddTransform(t);
+                    if (t != null) layer.Transforms.Add(t);
                     // This increment is cancelled by the reset to 0 at the end of the loop, so
                     // every xform after the first is labelled 0.
                     _xformCounter++;
@@ -731,10 +730,10 @@ namespace Metaphysis.Core.Data
                     _xformCounter = -1;
                     TransformObject t = ParseTransform(node2, layer);
                     if (t != null) layer.FinalTransform = t;
-                    // The final transform is enabled only when all three checks differ from the
+                    // The final transform is enabled when any of the three differs from its
                     // default. It is still parsed and stored when disabled, and FinalTransform
                     // must not be null here, or this line throws.
-                    layer.EnableFinalTransform = (!layer.FinalTransform.Transform.IsIdentity) && (!layer.FinalTransform.PostTransform.IsIdentity) && (!layer.FinalTransform.HasDefaultVariation);
+                    layer.EnableFinalTransform = (!layer.FinalTransform.Transform.IsIdentity) || (!layer.FinalTransform.PostTransform.IsIdentity) || (!layer.FinalTransform.HasDefaultVariation);
                     //Note that we can't simply not parse the final transform if it contains nothing that should change the image
                     //because of one BIG difference - in Apophysis final transform is ALWAYS applied, not as normal transforms. It means
                     //that Apophysis generated flames may get messed up results if enf(fs) are mixed with final transform, so we can't just
@@ -762,6 +761,8 @@ namespace Metaphysis.Core.Data
                 }
                 _xformCounter = 0;
             }
+
+            layer.PadWeightModifiers();
 
             //Keep Apophysis/Metaphysis layout
             layer.Scale = 100 * layer.Scale / flame.Size.X;

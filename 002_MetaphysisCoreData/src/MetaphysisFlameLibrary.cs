@@ -47,9 +47,9 @@ namespace Metaphysis.Core.Data {
             var files = dir.GetFiles();
             MetaphysisFlame _flame;
             foreach (var f in files) {
-                // The full names are compared as exact text, so the same file reached by a path of
-                // different spelling would be loaded twice.
-                if (f.FullName != fileName) {
+                // The full names are compared as exact text, so a relative path is recognised but
+                // the same file reached by a path of different case would be loaded twice.
+                if (f.FullName != file.FullName) {
                     if (f.Extension.ToLower() == ".metaphysis" || f.Extension.ToLower() == "metaphysis") {
                         _flame = GetMetaFlameFromFile(f.FullName);
                         _flame.DesiredTarget = dir.FullName + "\\" + _flame.Name + ".bmp";
@@ -297,7 +297,7 @@ namespace Metaphysis.Core.Data {
                         if (xformNode.Name.ToLower() == "xform") {
                             var xform = ParseTransform(xformNode, layer);
                             if (xform != null) {
-                                layer.AddTransform(xform);
+                                layer.Transforms.Add(xform);
                             }
                             FlameLibraryBase._xformCounter++;
                         } else if (xformNode.Name.ToLower() == "finalxform") {
@@ -308,9 +308,9 @@ namespace Metaphysis.Core.Data {
                             if (xform != null) {
                                 layer.FinalTransform = xform;
                             }
-                            // The final transform is turned on only if the matrix, the post matrix
-                            // and the variations all differ from their defaults.
-                            layer.EnableFinalTransform = !layer.FinalTransform.Transform.IsIdentity && !layer.FinalTransform.PostTransform.IsIdentity && !layer.FinalTransform.HasDefaultVariation;
+                            // The final transform is turned on if the matrix, the post matrix or
+                            // the variations differ from their defaults.
+                            layer.EnableFinalTransform = !layer.FinalTransform.Transform.IsIdentity || !layer.FinalTransform.PostTransform.IsIdentity || !layer.FinalTransform.HasDefaultVariation;
                         } else if (xformNode.Name.ToLower() == "palette") {
                             // All whitespace is stripped so the palette's hex text reaches
                             // MetaphysisColorMap as one continuous string.
@@ -325,6 +325,7 @@ namespace Metaphysis.Core.Data {
                         }
                         FlameLibraryBase._xformCounter = 0;
                     }
+                    layer.PadWeightModifiers();
                     // Each layer is inserted at index 0, so the layers end up in the reverse of
                     // their order in the file.
                     flame.Layers.Insert(0, layer);

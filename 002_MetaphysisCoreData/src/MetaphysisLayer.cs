@@ -107,8 +107,8 @@ namespace Metaphysis.Core.Data
 
         /// <summary>
         /// Copy constructor: transforms, the final transform and the colour map are cloned element
-        /// by element, so edits to the copy do not reach the source. The copy keeps the source's
-        /// flame until UpdateParent is called.
+        /// by element, so edits to the copy do not reach the source. The cloned transforms belong
+        /// to the copy; the copy keeps the source's flame until UpdateParent is called.
         /// </summary>
         public MetaphysisLayer(MetaphysisLayer sourceLayer)
         {
@@ -125,6 +125,7 @@ namespace Metaphysis.Core.Data
             foreach (TransformObject t in sourceLayer._transforms)
                 _transforms.Add(t.Clone());
             _finalTransform = sourceLayer._finalTransform.Clone();
+            UpdateParent(sourceLayer.Flame);
 
             _colorMap = new MetaphysisColorMap();
             // Cleared before copying because a new colour map may hold entries of its own, which
@@ -148,6 +149,7 @@ namespace Metaphysis.Core.Data
             Vibrancy = sourceLayer.Vibrancy;
             Brightness = sourceLayer.Brightness;
             Zoom = sourceLayer.Zoom;
+            EnableFinalTransform = sourceLayer.EnableFinalTransform;
             // The sampler kernel reference is shared, not cloned.
             SamplerKernel = sourceLayer.SamplerKernel;
 
@@ -254,10 +256,19 @@ namespace Metaphysis.Core.Data
             // insert new transform
             _transforms.Add(transform);
 
+            PadWeightModifiers();
+        }
+
+        /// <summary>
+        /// Trims or pads every transform's modifier list to exactly one entry per transform, with
+        /// new entries set to 1. Parsers call it once all transforms are read.
+        /// </summary>
+        internal void PadWeightModifiers()
+        {
             // ensure all transforms have the same number of modifiers
             int newModifierCount = _transforms.Count;
-            // Existing lists that are longer than the new count are cut down, so extra modifiers
-            // on a transform being added are dropped.
+            // Existing lists that are longer than the transform count are cut down, so extra
+            // modifiers on a transform being added are dropped.
             foreach (TransformObject t in _transforms)
             {
                 WeightModifierCollection modifiers = t.WeightModifiers;
@@ -287,14 +298,17 @@ namespace Metaphysis.Core.Data
         #region Internal Methods
 
         /// <summary>
-        /// Moves a copied layer to another flame so its change reports and index lookups go to that
-        /// flame.
+        /// Moves a copied layer, with its transforms, to another flame so its change reports and
+        /// index lookups go to that flame.
         /// </summary>
         internal void UpdateParent(MetaphysisFlame flame)
         {
             Flame = flame;
             _parent = flame;
             _rootFlame = flame;
+            foreach (TransformObject t in _transforms)
+                t.UpdateParent(this);
+            _finalTransform.UpdateParent(this);
         }
 
         #endregion
@@ -673,12 +687,15 @@ namespace Metaphysis.Core.Data
             CopyFrom(_undoCache[++_undoCachePointer]);
         }
         /// <summary>
-        /// Records the current state after a change. Snapshots ahead of the pointer are dropped
-        /// first, so redo is lost once a new edit is made.
+        /// Records the current state after a change, and before the first change the state it
+        /// started from. Snapshots ahead of the pointer are dropped first, so redo is lost once a
+        /// new edit is made.
         /// </summary>
-        internal void UpdateUndo()
+        internal void UpdateUndo(MetaphysisFlame oldVersion)
         {
             if (IsInitializing) return;
+            if (_undoCache.Count == 0 && oldVersion != null)
+                _undoCache.Add(oldVersion);
 
             // remove any future events
             if (_undoCachePointer < _undoCache.Count - 1)

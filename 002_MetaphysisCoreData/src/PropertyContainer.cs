@@ -60,7 +60,7 @@ namespace Metaphysis.Core.Data
             if (EventsLocked) return;
             // Undo is recorded before listeners run, so a handler that reads the undo state
             // already sees this change.
-            if (this is MetaphysisFlame) ((MetaphysisFlame)this).UpdateUndo();
+            if (this is MetaphysisFlame) ((MetaphysisFlame)this).UpdateUndo(oldVersion);
             if (_propertyChanged != null) _propertyChanged(this, _rootFlame, new FlamePropertyChangedEventArgs(oldVersion, newVersion));
             // Recursion climbs the parent chain, so every container up to the root fires with the
             // same old and new versions.

@@ -228,15 +228,30 @@ namespace Metaphysis.Core.Data
             }
             for (int i = 0; i < Variations.Count; i++)
             {
-                // Variations are rebuilt from their name and only Value is copied; their variables
-                // are not copied.
+                // Variations are rebuilt from their name with their Value; their variables are
+                // copied below, once every variation that owns them is there.
                 VariationBase var = VariationBase.InstanceFromName(VariationBase.NameOf(Variations[i]));
                 var.Value = Variations[i].Value;
                 trn.Variations.Add(var);
             }
+            foreach (string variable in PossibleVariables)
+                trn.SetVariable(variable, VariableValueByName(variable));
+            trn.Opacity = Opacity;
             this._lockEvents = false;
             trn._lockEvents = false;
             return trn;
+        }
+
+        /// <summary>
+        /// Moves this transform and its matrices to a layer, and to that layer's flame.
+        /// </summary>
+        internal void UpdateParent(MetaphysisLayer parentLayer)
+        {
+            _rootFlame = parentLayer.Flame;
+            _parent = parentLayer;
+            _parentLayer = parentLayer;
+            _transform = new TransformMatrix(this, _transform);
+            _postTransform = new TransformMatrix(this, _postTransform);
         }
 
         public override string ToString()
