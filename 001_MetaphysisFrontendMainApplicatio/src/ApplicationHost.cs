@@ -233,8 +233,9 @@ namespace Metaphysis.Frontend.MainApplication
             File.WriteAllText(Global.GetErrorInfoPath(), Global.GetDebugInfoString(e.ExceptionObject as Exception));
 
             // Saving the backup needs the main window; a crash before RootWindow is assigned fails
-            // at this step.
-            Global.RootWindow.FlameBrowser.SaveOpenDocument(Global.GetBackupPath(), typeof(MetaphysisFlameLibrary));
+            // at this step. It runs on the window's dispatcher, as the crash may come from a
+            // worker thread.
+            Global.RootWindow.Dispatcher.Invoke(new Action(() => Global.RootWindow.FlameBrowser.SaveOpenDocument(Global.GetBackupPath(), typeof(MetaphysisFlameLibrary))));
 
             MetaphysisLog.Log(MessageImportance.Info, "Emergency shutdown completed. The current flame has been saved to \"" + Global.GetBackupPath() + "\"");
 

@@ -174,15 +174,12 @@ namespace Metaphysis.Frontend.MainApplication
 
 		public static String GetDebugInfoString(Exception exception)
 		{
-			var recursionDepth = 0;
 			var result = exception.Message + "\r\nTarget site: " + exception.TargetSite.ToString() + "\r\n" +
 			             exception.StackTrace.ToString();
-			// Inner exceptions are appended after the outer message, with at most ten passes.
-			while (((exception.InnerException != null) && (recursionDepth < 10)))
-			{
+			// The inner exception is appended once after the outer message; the recursion appends
+			// its own inner exceptions after it.
+			if (exception.InnerException != null)
 				result += GetDebugInfoString(exception.InnerException) + "\r\n";
-				recursionDepth++;
-			}
 			return result;
 		}
 

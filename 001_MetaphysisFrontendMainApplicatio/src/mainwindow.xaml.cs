@@ -270,6 +270,11 @@ namespace Metaphysis.Frontend.MainApplication
         protected void ApplyChrome()
         {
             Global.HandleFirstStart();
+            // The header panel exists only after the template is applied, so this lookup depends
+            // on running after OnSourceInitialized. The tab headers sit at the right, clear of the
+            // toolbar at the left.
+            TabPanel t = (TabPanel)tbModes.Template.FindName("HeaderPanel", tbModes);
+            t.HorizontalAlignment = HorizontalAlignment.Right;
             if (!WindowsVistaOrHigher)
             {
                 this.tbModes.Margin = new Thickness(0, 6, 0, 0);
@@ -286,9 +291,6 @@ namespace Metaphysis.Frontend.MainApplication
             hwndSource.AddHook(OnMessageHandle);
             GlassHelper.ExtendGlassFrame(this, new Thickness(8, ((WindowChrome)GetValue(WindowChrome.WindowChromeProperty)).CaptionHeight + 1, 8, 8));
             
-            // The header panel exists only after the template is applied, so this lookup depends
-            // on running after OnSourceInitialized.
-            TabPanel t = (TabPanel)tbModes.Template.FindName("HeaderPanel", tbModes);
             // The 113 right margin keeps the tab headers clear of the 104-wide window button
             // strip.
             t.Margin = new Thickness(0, 0, 113, 0);

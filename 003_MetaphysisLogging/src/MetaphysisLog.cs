@@ -317,12 +317,13 @@ namespace Metaphysis.Logging
         if ((_target & MessageOutputTarget.ObservableCollection) != 0)
         {
           // Without an explicit dispatcher the application's own dispatcher is used, and when
-          // there is no WPF application the record is not added.
+          // there is no WPF application the record is not added. The record is added
+          // asynchronously, so a thread that logs under the lock never waits for the UI thread.
           if (_collectionDispatcher == null)
           {
             if (System.Windows.Application.Current != null)
             {
-              System.Windows.Application.Current.Dispatcher.Invoke((Action<MessageRecord>)
+              System.Windows.Application.Current.Dispatcher.BeginInvoke((Action<MessageRecord>)
                 ((record) =>
                 {
                   _targetCollection.Add(rec);
@@ -332,7 +333,7 @@ namespace Metaphysis.Logging
           }
           else
           {
-            _collectionDispatcher.Invoke((Action<MessageRecord>)
+            _collectionDispatcher.BeginInvoke((Action<MessageRecord>)
                 ((record) =>
                 {
                   _targetCollection.Add(rec);

@@ -19,9 +19,10 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 		{
 			InitializeComponent();
 			// The editor always holds a variation, so Save and Compile have something to act on
-			// before any file is opened.
+			// before any file is opened. It is bound like an opened one, so typed code reaches it.
 			this._loadedVariation = new CustomVariation("UnnamedVariation");
 			this.NameBox.Text = this._loadedVariation.Name;
+			SetVariationBinding(this._loadedVariation);
 		}
 
 		/// <summary>
