@@ -497,6 +497,8 @@ namespace Metaphysis.Frontend.MainApplication
         {
             if (FlameBrowser.AssignedFlame == null) return;
             FlameBrowser.AssignedFlame.PasteFromClipboard();
+            // Paste, undo and redo replace the flame's layers, so the editor is handed the flame again.
+            Editor.ForceFlameUpdateAnnounceOnSubcontrols(FlameBrowser.AssignedFlame);
             FlameBrowser.RenderPreview(FlameBrowser.AssignedFlame);
             // The flame's thumbnail and each layer's thumbnail are rebuilt after a paste.
             FlameBrowser.AssignedFlame.Thumbnail = ManagedRenderer.CreateThumbnailOf(FlameBrowser.AssignedFlame, Global.RootWindow.Dispatcher);
@@ -509,6 +511,7 @@ namespace Metaphysis.Frontend.MainApplication
             if (FlameBrowser.AssignedFlame != null) 
             {
                 FlameBrowser.AssignedFlame.Undo();
+                Editor.ForceFlameUpdateAnnounceOnSubcontrols(FlameBrowser.AssignedFlame);
                 Global.UpdateAllPreviews(FlameBrowser.AssignedFlame);
             }
         }
@@ -518,6 +521,7 @@ namespace Metaphysis.Frontend.MainApplication
             if (FlameBrowser.AssignedFlame != null) 
             {
                 FlameBrowser.AssignedFlame.Redo();
+                Editor.ForceFlameUpdateAnnounceOnSubcontrols(FlameBrowser.AssignedFlame);
                 Global.UpdateAllPreviews(FlameBrowser.AssignedFlame);
             }
         }

@@ -68,13 +68,17 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 		}
 
 		/// <summary>
-		/// Picks the triangle brush for the selected transform. The modulo wraps when there are
-		/// more transforms than brushes: index 7 with 5 brushes uses brush 2.
+		/// Moves the triangle selection to the transform picked in the list, unless a triangle of
+		/// that transform is selected already, and picks its triangle brush. The modulo wraps when
+		/// there are more transforms than brushes: index 7 with 5 brushes uses brush 2.
 		/// </summary>
 		private void OnVariationEditorSelectionChanged(object sender, System.EventArgs e)
 		{
 			if (VariationEditor.cmXforms.SelectedIndex < 0)
 				return;
+
+			if (TriangleEditor.SelectedTransform != VariationEditor.SelectedTransform)
+				TriangleEditor.SelectedTriangleIndex = VariationEditor.cmXforms.SelectedIndex;
 
 			if (TriangleEditor.TriangleBrushes.Count == 0)
 				return;

@@ -423,9 +423,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         {
             if (this._currentLayer != null)
             {
-                this._currentLayer.DoNotFireChangeEvents = false;
-                this._currentLayer.ComposeData.Opacity = this.Opacity.Value;
                 this._currentLayer.DoNotFireChangeEvents = true;
+                this._currentLayer.ComposeData.Opacity = this.Opacity.Value;
+                this._currentLayer.DoNotFireChangeEvents = false;
                 this.Preview();
             }
         }

@@ -33,7 +33,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         public static readonly DependencyProperty LayerProperty = DependencyProperty.Register ("Layer", typeof(MetaphysisLayer), typeof(TriangleEditor), new UIPropertyMetadata (null, OnLayerChanged));
 
-        public static readonly DependencyProperty TriangleBrushesProperty = DependencyProperty.Register ("TriangleBrushes", typeof(ObservableCollection<Brush>), typeof(TriangleEditor), new UIPropertyMetadata (new ObservableCollection<Brush>(), OnTriangleBrushesChanged));
+        public static readonly DependencyProperty TriangleBrushesProperty = DependencyProperty.Register ("TriangleBrushes", typeof(ObservableCollection<Brush>), typeof(TriangleEditor), new UIPropertyMetadata (new ObservableCollection<Brush> { Brushes.Red, Brushes.Yellow, Brushes.Lime, Brushes.Cyan, Brushes.DodgerBlue, Brushes.Magenta, Brushes.Orange }, OnTriangleBrushesChanged));
         public static readonly DependencyProperty CoefficientGroupsProperty = DependencyProperty.Register ("CoefficientGroups", typeof(ObservableCollection<CoefficientGroup>), typeof(TriangleEditor), new UIPropertyMetadata (new ObservableCollection<CoefficientGroup>(), OnCoefficientGroupsChanged));
         public static readonly DependencyProperty FinalCoefficientGroupProperty = DependencyProperty.Register ("FinalCoefficientGroup", typeof(CoefficientGroup), typeof(TriangleEditor), new UIPropertyMetadata (null, OnFinalCoefficientGroupChanged));
         public static readonly DependencyProperty FinalPostCoefficientGroupProperty = DependencyProperty.Register ("FinalPostCoefficientGroup", typeof(CoefficientGroup), typeof(TriangleEditor), new UIPropertyMetadata (null, OnFinalCoefficientGroupChanged));
@@ -215,6 +215,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         public int SelectedTriangleIndex {
             get => _lastClickedTriangle;
+            set { _lastClickedTriangle = value; SetToolbarButtonEnabledState (); }
         }
 
         public TransformObject SelectedTransform {
@@ -264,6 +265,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             if (e.NewValue == null)
                 return;
 
+            // The selection starts again at the first triangle, which every layer's index range
+            // holds.
+            tEdit._lastClickedTriangle = 0;
             tEdit.DrawLayer (e.NewValue as MetaphysisLayer);
             OnScalarPropertyChanged (sender, e);
             tEdit.InvokeGlobalRedraw ();
@@ -1348,10 +1352,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             else if (e.MiddleButton == MouseButtonState.Pressed)
                 _currentInputMode = MouseInputMode.PanCamera;
             else {
-                // On a right click, the menu is chosen by _groupToChange, which the last hover hit
-                // test set. It is not chosen by the group found under the point here.
+                // On a right click, the menu is chosen by the group found under the point.
                 _menuItemGroupContext = GroupForPoint (e.GetPosition (this));
-                if (_groupToChange != null)
+                if (_menuItemGroupContext != null)
                     ContextMenu = _rightClickMenuTriangle;
                 else
                     ContextMenu = _rightClickMenu;
@@ -1371,8 +1374,6 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 // basis vectors and their angles, whose difference _tau is kept fixed while
                 // dragging, plus the cursor's start angle around the origin. Rotating then
                 // preserves lengths and skew.
-                Vector dalx = new Vector (1, 0);
-
                 Vector vx = new Vector (_groupToChange.A, _groupToChange.D);
                 Vector vy = new Vector (_groupToChange.B, _groupToChange.E);
                 Vector vc = _initialMouseLocation - TransformUIOrigin;
@@ -1387,7 +1388,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 _beta = NormalizedAngleOf (vy);
                 _tau = _alpha - _beta;
 
-                _alpha0 = Math.Acos (vc * dalx);
+                _alpha0 = NormalizedAngleOf (vc);
 
                 // theta0 is the direction of the edge from the x vertex to the y vertex. B0
                 // projects onto its normal. _delta0 stores the press offset, so scaling does not
@@ -1576,6 +1577,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         {
             InvokeGlobalRedraw ();
             RedrawDebugVisuals ();
+            _grid.InvalidateVisuals ();
         }
         private void OnLoadComplete (object sender, RoutedEventArgs e)
         {
@@ -1761,17 +1763,25 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         internal void UndoEditorAction ()
         {
-            Layer.Flame.Undo ();
-            _undoMenu.IsEnabled = Layer.Flame.CanUndo;
-            _redoMenu.IsEnabled = Layer.Flame.CanRedo;
+            // Undo replaces the flame's layers, which clears Layer, so the flame is kept first and
+            // then handed to the editor again.
+            MetaphysisFlame flame = Layer.Flame;
+            flame.Undo ();
+            Global.RootWindow.Editor.ForceFlameUpdateAnnounceOnSubcontrols (flame);
+            _undoMenu.IsEnabled = flame.CanUndo;
+            _redoMenu.IsEnabled = flame.CanRedo;
             LocalAnnounceUpdateProperties ();
         }
 
         internal void RedoEditorAction ()
         {
-            Layer.Flame.Redo ();
-            _undoMenu.IsEnabled = Layer.Flame.CanUndo;
-            _redoMenu.IsEnabled = Layer.Flame.CanRedo;
+            // Redo replaces the flame's layers, which clears Layer, so the flame is kept first and
+            // then handed to the editor again.
+            MetaphysisFlame flame = Layer.Flame;
+            flame.Redo ();
+            Global.RootWindow.Editor.ForceFlameUpdateAnnounceOnSubcontrols (flame);
+            _undoMenu.IsEnabled = flame.CanUndo;
+            _redoMenu.IsEnabled = flame.CanRedo;
             LocalAnnounceUpdateProperties ();
         }
 
