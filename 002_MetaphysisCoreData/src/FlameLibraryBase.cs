@@ -754,10 +754,9 @@ namespace Metaphysis.Core.Data
                 }
                 else 
                 { 
-                    // Any unexpected child element throws the whole flame away, returning a blank
-                    // flame instead of skipping that element.
+                    // Any unexpected child element is logged and skipped; the rest of the flame is kept.
                     MetaphysisLog.Log(MessageImportance.High, "Unknown node type: \"" + node2.Name + "\"");
-                    return new MetaphysisFlame();
+                    continue;
                 }
                 _xformCounter = 0;
             }

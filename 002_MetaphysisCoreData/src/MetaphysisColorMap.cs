@@ -61,16 +61,15 @@ namespace Metaphysis.Core.Data
         }
 
         /// <summary>
-        /// This constructor does not subscribe to CollectionChanged, so later edits do not rebuild
-        /// the brush; it is built lazily on first access.
+        /// Subscribes to CollectionChanged like the empty constructor, so later edits rebuild the
+        /// brush.
         /// </summary>
-        public MetaphysisColorMap(string indata)
+        public MetaphysisColorMap(string indata) : this()
         {
             if (string.IsNullOrEmpty(indata)) return;
-            // Odd length is rejected, but a length that is even and not a multiple of 6 makes
-            // Substring throw on the last chunk.
+            // Odd length is rejected; a last chunk shorter than six digits is left out.
             if (indata.Length % 2 > 0) return;
-            for (int i = 0; i < indata.Length; i += 6)
+            for (int i = 0; i + 6 <= indata.Length; i += 6)
             {
                 string colorCode = indata.Substring(i, 6);
                 string red = colorCode.Substring(0, 2);

@@ -61,7 +61,8 @@ namespace Metaphysis.Core.Data
             // Undo is recorded before listeners run, so a handler that reads the undo state
             // already sees this change.
             if (this is MetaphysisFlame) ((MetaphysisFlame)this).UpdateUndo(oldVersion);
-            if (_propertyChanged != null) _propertyChanged(this, _rootFlame, new FlamePropertyChangedEventArgs(oldVersion, newVersion));
+            FlamePropertyChangedEventHandler propertyChanged = _propertyChanged;
+            if (propertyChanged != null) propertyChanged(this, _rootFlame, new FlamePropertyChangedEventArgs(oldVersion, newVersion));
             // Recursion climbs the parent chain, so every container up to the root fires with the
             // same old and new versions.
             if (_parent != null) _parent.OnPropertyChanged(oldVersion, newVersion);
@@ -165,7 +166,7 @@ namespace Metaphysis.Core.Data
                     {
                         if (ex != null)
                         {
-                            MetaphysisLog.Log(MessageImportance.High, "Exception occured when trying to write property value to property container: " + ex.Message + " (property=\"" + propertyDescriptor.ToString() + "\", ownertype=\"" + this.GetType().ToString() + "\", newvalue=\"" + value.ToString() + "\")");
+                            MetaphysisLog.Log(MessageImportance.High, "Exception occured when trying to write property value to property container: " + ex.Message + " (property=\"" + propertyDescriptor.ToString() + "\", ownertype=\"" + this.GetType().ToString() + "\", newvalue=\"" + value + "\")");
                             ex = null;
                         }
                     }

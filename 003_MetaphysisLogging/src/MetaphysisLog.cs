@@ -62,15 +62,18 @@ namespace Metaphysis.Logging
 
       if (File.Exists(Environment.CurrentDirectory + "\\messages.log"))
       {
-        File.Delete(Environment.CurrentDirectory + "\\messages.log");
+        try { File.Delete(Environment.CurrentDirectory + "\\messages.log"); }
+        catch (Exception ex) { if (ex != null) ex = null; } // a folder that can't be written keeps it
       }
         
 
-      // The File flag must be set before SetFileName, which otherwise throws.
+      // The File flag must be set before SetFileName, which otherwise throws; SetOutputTarget
+      // leaves it out when the file can't be opened.
       SetOutputTarget(MessageOutputTarget.File | 
                       MessageOutputTarget.Debugger);
 
-      SetFileName(Environment.CurrentDirectory + "\\messages.log");
+      if ((_target & MessageOutputTarget.File) != 0)
+        SetFileName(Environment.CurrentDirectory + "\\messages.log");
       Push(MessageImportance.Notice, "Initialized logging subsystem");
     }
 
@@ -82,6 +85,8 @@ namespace Metaphysis.Logging
       _targetCollection = null;
       _targetFileName = null;
       _logFile = null;
+      // The targets just dropped are taken out of the flags, so later records don't reach them.
+      _target &= ~(MessageOutputTarget.File | MessageOutputTarget.ObservableCollection);
     }
 
 
@@ -199,12 +204,11 @@ namespace Metaphysis.Logging
                                         "\" - opening logfile failed! (" + ex.Message + ")");
           _logFile = null;
 
-          // An early return here skips both setting _target and MethodEnd, so the previous target
-          // flags stay in effect.
-          return;
+          // The other targets still take effect; only the file is left out.
+          outputTarget &= ~MessageOutputTarget.File;
         }
 
-        _logFile.Close();
+        if (_logFile != null) _logFile.Close();
       }
       else
       {
@@ -314,6 +318,11 @@ namespace Metaphysis.Logging
           _logFile.Close();
         }
 
+        if ((_target & MessageOutputTarget.Debugger) != 0)
+        {
+          System.Diagnostics.Debugger.Log(0, null, rec.ToString(320) + "\r\n");
+        }
+
         if ((_target & MessageOutputTarget.ObservableCollection) != 0)
         {
           // Without an explicit dispatcher the application's own dispatcher is used, and when
@@ -368,10 +377,12 @@ namespace Metaphysis.Logging
       {
         System.Diagnostics.StackTrace stackTrace = new System.Diagnostics.StackTrace();
 
-        // Frame 0 is Log itself and frame 1 its direct caller; frame 2 skips one wrapper such as
-        // Log(string) or LogIf, so a direct call to this overload is attributed one level too
-        // high.
-        MethodBegin(stackTrace.GetFrame(2).GetMethod());
+        // The record is attributed to the first method outside this class, past any of its
+        // wrappers such as Log(string), LogIf, WarnIf or FailIf.
+        MethodBase caller = null;
+        foreach (System.Diagnostics.StackFrame frame in stackTrace.GetFrames())
+          if ((caller = frame.GetMethod()).DeclaringType != typeof(MetaphysisLog)) break;
+        MethodBegin(caller);
         Push(importance, message);
         MethodEnd();
       }

@@ -138,10 +138,10 @@ namespace Metaphysis.Core.Data.Customization
 				}
 			}
 			
-			names.Clear();
 			foreach (GlobalInfo g in Globals)
 			{
-				// Unlike variables, globals are compared case-sensitively.
+				// Unlike variables, globals are compared case-sensitively; one named like a
+				// variable is left out, since the variable declares that field.
 				if (!names.Contains(g.Name))
 				{
 					f      += g.Name + " = " + g.Value.ToString().Replace(Helpers.DecimalSeparator, ".") + ", ";
@@ -177,8 +177,8 @@ namespace Metaphysis.Core.Data.Customization
 		}
 		
 		/// <summary>
-		/// Returns false if the file is missing or is an older format (header version other than
-		/// 1); an older format also clears all code and lists.
+		/// Returns false if the file is missing, empty or is an older format (header version other
+		/// than 1); an older format also clears all code and lists.
 		/// </summary>
 		public bool LoadFromFile(string fileName)
 		{
@@ -189,8 +189,10 @@ namespace Metaphysis.Core.Data.Customization
 			int mode = 0; // 0 = Prepare, 1 = Calculate, 2 = Globals, 3 = Variables
 			string currentLine = "";
 
-			// Makes sure the last section is flushed by ending on a tag line; an empty file throws
-			// here because there is no last line.
+			if (lines.Count == 0)
+				return false;
+
+			// Makes sure the last section is flushed by ending on a tag line.
 			if (!lines[lines.Count - 1].TrimStart(new char[] {}).StartsWith("<?"))
 				lines.Add("<?end>"); // Add a dummy line starting with an ending tag if it isn't added already
 

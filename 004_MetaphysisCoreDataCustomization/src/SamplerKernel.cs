@@ -45,13 +45,13 @@ namespace Metaphysis.Core.Data.Customization
 		}
 			
 		/// <summary>
-		/// User code is inserted verbatim; quotes in DisplayName are escaped so the generated
-		/// string literal stays valid.
+		/// User code is inserted verbatim; backslashes, quotes and line breaks in DisplayName are
+		/// escaped so the generated string literal stays valid.
 		/// </summary>
 		public override void GenerateCode()
 		{
 			_fullCode = Header()
-				+ "public virtual string Name { get { return \"" + DisplayName.Replace("\"", "\\\"") + "\"; } }\r\n"
+				+ "public virtual string Name { get { return \"" + DisplayName.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"; } }\r\n"
 				+ "public override void Prepare(double brightness, double u, double v, double ppu, double oversample, double density) {\r\n" + PrepareCode + "\r\n}\r\n"
 				+ "public override void Calculate(double inputValue) {\r\n" + CalculateCode + "\r\n}\r\n"
 				+ Footer();

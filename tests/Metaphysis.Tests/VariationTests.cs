@@ -29,8 +29,27 @@ namespace Metaphysis.Tests
         {
             double sx, sy, r = Math.Sqrt(0.5 * 0.5 + 0.25 * 0.25), a = Math.Atan2(0.25, 0.5);
             Apply(new Swirl(), 0.5, 0.5, 0.25, out sx, out sy);
-            Assert.Equal(1.0 + 0.5 * r * Math.Cos(a + r), sx, 12);
-            Assert.Equal(-1.0 + 0.5 * r * Math.Sin(a + r), sy, 12);
+            Assert.Equal(1.0 + 0.5 * r * Math.Cos(a + r * r), sx, 12);
+            Assert.Equal(-1.0 + 0.5 * r * Math.Sin(a + r * r), sy, 12);
+        }
+
+        [Fact]
+        public void PolarVariationsAddTheirWeightedFormulas()
+        {
+            double sx, sy, r = Math.Sqrt(0.5 * 0.5 + 0.25 * 0.25), a = Math.Atan2(0.25, 0.5);
+            Apply(new Polar(), 0.5, 0.5, 0.25, out sx, out sy);
+            Assert.Equal(1.0 + 0.5 * a / Math.PI, sx, 12);
+            Assert.Equal(-1.0 + 0.5 * (r - 1.0), sy, 12);
+            Apply(new Hyperbolic(), 0.5, 0.5, 0.25, out sx, out sy);
+            Assert.Equal(1.0 + 0.5 * Math.Sin(a) / r, sx, 12);
+            Assert.Equal(-1.0 + 0.5 * r * Math.Cos(a), sy, 12);
+            Apply(new Spiral(), 0.5, 0.5, 0.25, out sx, out sy);
+            Assert.Equal(1.0 + 0.5 / r * (Math.Cos(a) + Math.Sin(r)), sx, 12);
+            Assert.Equal(-1.0 + 0.5 / r * (Math.Sin(a) - Math.Cos(r)), sy, 12);
+            double p0 = Math.Pow(Math.Sin(a + r), 3), p1 = Math.Pow(Math.Cos(a - r), 3);
+            Apply(new Ex(), 0.5, 0.5, 0.25, out sx, out sy);
+            Assert.Equal(1.0 + 0.5 * r * (p0 + p1), sx, 12);
+            Assert.Equal(-1.0 + 0.5 * r * (p0 - p1), sy, 12);
         }
 
         [Fact]
@@ -53,8 +72,8 @@ namespace Metaphysis.Tests
             julian.vwrite("julian_dist", 2.0);
             double sx, sy, r2 = 0.3 * 0.3 + 0.4 * 0.4, a = Math.Atan2(0.4, 0.3);
             Apply(julian, 1.0, 0.3, 0.4, out sx, out sy);
-            Assert.Equal(1.0 + r2 * r2 * Math.Cos(a), sx, 12);
-            Assert.Equal(-1.0 + r2 * r2 * Math.Sin(a), sy, 12);
+            Assert.Equal(1.0 + r2 * Math.Cos(a), sx, 12);
+            Assert.Equal(-1.0 + r2 * Math.Sin(a), sy, 12);
         }
     }
 }

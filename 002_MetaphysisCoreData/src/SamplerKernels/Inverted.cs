@@ -21,9 +21,9 @@ namespace Metaphysis.Core.Data.SamplerKernels {
         }
 
         public override double Calculate(double inputValue) {
-            // An input of zero is treated as one.
-            if (inputValue == 0) {
-                inputValue = 1;
+            // An input at the white level is treated as one below it.
+            if (inputValue == PrefilterWhite) {
+                inputValue = PrefilterWhite - 1;
             }
             return k1 * Math.Log10(1.0 + 200.0 * (PrefilterWhite - inputValue) * k2) / (200.0 * (PrefilterWhite - inputValue));
         }

@@ -19,11 +19,11 @@ namespace Metaphysis.Core.Data.Variations {
             if (r == 0) {
                 return;
             }
-            // x uses the sine of a+r and y the cosine of a-r; each is cubed.
+            // The cubes of sin(a+r) and cos(a-r) are added for x and subtracted for y.
             var tmp_sx = sin(a + r); // Used (a+r) here because they only share (sin)
             var tmp_cy = cos(a - r); // Used (a-r) here because they only share (cos) 
-            sum_x += vvar * (r * tmp_sx * tmp_sx * tmp_sx);
-            sum_y += vvar * (r * tmp_cy * tmp_cy * tmp_cy);
+            sum_x += vvar * (r * (tmp_sx * tmp_sx * tmp_sx + tmp_cy * tmp_cy * tmp_cy));
+            sum_y += vvar * (r * (tmp_sx * tmp_sx * tmp_sx - tmp_cy * tmp_cy * tmp_cy));
         }
         #endregion
     }

@@ -21,7 +21,7 @@ namespace Metaphysis.Core.Data.Variations {
             }
 
             sum_x += vvar * sin(a) / r;
-            sum_y += vvar * cos(a) / r;
+            sum_y += vvar * cos(a) * r;
         }
         #endregion
     }

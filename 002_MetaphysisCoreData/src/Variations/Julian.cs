@@ -31,9 +31,9 @@ namespace Metaphysis.Core.Data.Variations
             // absN counts the branches, e.g. power 2 picks one of 2 roots at random; nz keeps a
             // zero power from causing division by zero.
             absN = nz(abs(julian_power));
-            // Radius exponent dist/power, applied to r² so the result is r^(2·dist/power); with
-            // defaults it is r^(2·1/2) = r.
-            cN = julian_dist / nz(julian_power);
+            // Radius exponent dist/(2·power), applied to r² so the result is r^(dist/power); with
+            // defaults it is r^(1/2).
+            cN = julian_dist / nz(julian_power) / 2.0;
         }
 
         public override void Calculate(double x, double y, ref double sum_x, ref double sum_y)    // julian

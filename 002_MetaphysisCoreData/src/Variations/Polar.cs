@@ -16,9 +16,7 @@ namespace Metaphysis.Core.Data.Variations {
             var r = Math.Sqrt(x * x + y * y);
             var a = Math.Atan2(y, x);
             sum_x += this.vvar * a / m_pi;
-            // Only r is scaled by vvar, and 1 is subtracted after scaling; at vvar 2 and r 1 this
-            // gives 1.
-            sum_y += this.vvar * r - 1.0;
+            sum_y += this.vvar * (r - 1.0);
         }
         #endregion
     }

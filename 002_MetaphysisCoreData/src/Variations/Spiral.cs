@@ -21,9 +21,9 @@ namespace Metaphysis.Core.Data.Variations
             if (r == 0)
                 return;
 
-            // Multiplying by vvar/r scales the rotated unit vector.
-            sum_x += vvar * (Math.Cos(theta) + Math.Sin(theta)) / r;
-            sum_y += vvar * (Math.Sin(theta) - Math.Cos(theta)) / r;
+            // The angle's cosine and sine are offset by the sine and cosine of r, scaled by vvar/r.
+            sum_x += vvar * (Math.Cos(theta) + Math.Sin(r)) / r;
+            sum_y += vvar * (Math.Sin(theta) - Math.Cos(r)) / r;
         }
     }
 }

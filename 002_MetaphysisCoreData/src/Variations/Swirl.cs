@@ -16,8 +16,8 @@ namespace Metaphysis.Core.Data.Variations {
             var r = Math.Sqrt(x * x + y * y);
             var a = Math.Atan2(y, x);
 
-            sum_x += vvar * r * Math.Cos(a + r);
-            sum_y += vvar * r * Math.Sin(a + r);
+            sum_x += vvar * r * Math.Cos(a + r * r);
+            sum_y += vvar * r * Math.Sin(a + r * r);
         }
         #endregion
     }
