@@ -205,6 +205,8 @@ namespace Metaphysis.Core.Renderer
                 jobThreadCount = (int)Math.Max(1, Math.Floor(16.0 / this._threads));
             }
             MetaphysisLog.Log(MessageImportance.Regular, this._jobID + ": Calculated thread count for renderer instances: each instance get " + jobThreadCount + " threads");
+            // A render started again waits for every layer anew.
+            _progressComplete = new bool[_threads];
             for (int i = 0; i < _threads; i++)
             {
                 this._renderers[i] = new ManagedRenderer();
@@ -355,7 +357,9 @@ namespace Metaphysis.Core.Renderer
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(OutputBitmap as WriteableBitmap));
                 enc.Save(outStream);
-                drawBitmap = new System.Drawing.Bitmap(outStream);
+                // GDI+ reads a bitmap's stream lazily, so a copy is kept before the stream closes.
+                using (System.Drawing.Bitmap streamBitmap = new System.Drawing.Bitmap(outStream))
+                    drawBitmap = new System.Drawing.Bitmap(streamBitmap);
             }
 
             // JPEG and BMP are written after flattening onto the background colour. PNG saves the

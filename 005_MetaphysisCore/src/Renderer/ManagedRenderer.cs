@@ -42,6 +42,7 @@ namespace Metaphysis.Core.Renderer
         
         private WriteableBitmap _currentFrameBitmap;
         private WriteableBitmap _lastFullFrameBitmap;
+        private MetaphysisLayer _lastFullFrameLayer = null;
         private byte[] _lastFullFrameBitmapPixels;
         private byte[] _currentFrameBitmapSampledBuffer;
         private int _frameBitmapStride;
@@ -106,12 +107,15 @@ namespace Metaphysis.Core.Renderer
         {
             MetaphysisLog.Log(MessageImportance.Verbose, _layerName + ": Managed rendering thread #" + tnum +
                                                          " reported finalization");
-            // Only the thread whose report completes the set triggers finalization.
-            _progressComplete[tnum] = true;
+            // Only the thread whose report completes the set triggers finalization; the lock
+            // keeps two threads that finish together from both seeing the set complete.
             bool allReported = true;
-
-            for (int i = 0; i < _numThreadsAssigned; i++)
-                allReported = allReported && _progressComplete[i];
+            lock (_progressComplete)
+            {
+                _progressComplete[tnum] = true;
+                for (int i = 0; i < _numThreadsAssigned; i++)
+                    allReported = allReported && _progressComplete[i];
+            }
 
             //all threads reported completition
             if (allReported)
@@ -200,7 +204,10 @@ namespace Metaphysis.Core.Renderer
 
             //assign a copy of the current bitmap to the 'last full render output'
             if (_currentFrameBitmap != null || _surpressEventsFlag == false)
+            {
                 _lastFullFrameBitmap = _currentFrameBitmap.Clone();
+                _lastFullFrameLayer = _currentLayer;
+            }
 
             RaiseOnComplete(this);
 
@@ -320,7 +327,10 @@ namespace Metaphysis.Core.Renderer
             InitializeBuffers(sizeX, sizeY);
             // A null buffer means allocation failed and the user was already shown a message.
             if (_currentFrameBitmapBuffer == null)
+            {
+                _isRenderingFlag = false;
                 return false; //unable to allocate buffers
+            }
 
             CreateChaosTables();
             if (pointDensity == 0)
@@ -381,12 +391,17 @@ namespace Metaphysis.Core.Renderer
             _threadDispatcher = dispatcher;
             _isRenderingFlag = true;
             _surpressEventsFlag = false;
-            // Thread numbers index the progress arrays, which are created with 16 entries.
+            // Thread numbers index the progress arrays, which are sized to the thread count here.
             _numThreadsAssigned = NumThreadsAssigned = numThreads;
+            _progressValues = new double[numThreads];
+            _progressComplete = new bool[numThreads];
 
             InitializeBuffers(sizeX, sizeY);
             if (_currentFrameBitmapBuffer == null)
+            {
+                _isRenderingFlag = false;
                 return false; //unable to allocate buffers
+            }
             
             CreateChaosTables();
             if (pointDensity == 0)
@@ -651,15 +666,17 @@ namespace Metaphysis.Core.Renderer
                 var bm = new System.Windows.Media.Imaging.BmpBitmapEncoder();
                 bm.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(LastFullRenderOutput as WriteableBitmap));
                 bm.Save(ms);
-                layerBitmap = new Bitmap(ms);
+                // GDI+ reads a bitmap's stream lazily, so a copy is kept before the stream closes.
+                using (Bitmap streamBitmap = new Bitmap(ms))
+                    layerBitmap = new Bitmap(streamBitmap);
             }
 
             // JPEG and BMP output is drawn over the layer's background colour in 24 bits, which
             // drops the alpha channel. PNG keeps the unflattened bitmap with its alpha.
             Bitmap fixedBitmap = new Bitmap(layerBitmap.Width, layerBitmap.Height, PixelFormat.Format24bppRgb);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(fixedBitmap);
-            var color = _currentLayer.Background;
-            System.Drawing.Brush bsh = new SolidBrush(System.Drawing.Color.FromArgb(color.R, _currentLayer.Background.G, _currentLayer.Background.B));
+            var color = _lastFullFrameLayer.Background;
+            System.Drawing.Brush bsh = new SolidBrush(System.Drawing.Color.FromArgb(color.R, _lastFullFrameLayer.Background.G, _lastFullFrameLayer.Background.B));
             g.FillRectangle(bsh, new Rectangle(0, 0, layerBitmap.Width, layerBitmap.Height));
                         
             g.DrawImage(layerBitmap, 0, 0);
@@ -772,11 +789,12 @@ namespace Metaphysis.Core.Renderer
         private void RenderThreadRunner(object rti)
         {
             Random rand2;
-            // Seeds each thread's generator from the clock inside a shared lock.
+            // Seeds each thread's generator from the clock and its thread number inside a shared
+            // lock, so threads started within one tick still differ.
             lock ("newrandom")
             {
                 DateTime now = DateTime.Now;
-                rand2 = new Random((int)now.Ticks);
+                rand2 = new Random((int)now.Ticks + ((RenderThreadInfo)rti).ThreadNum);
             }
 
             RenderThreadInfo rinfo = (RenderThreadInfo)rti;
@@ -878,6 +896,13 @@ namespace Metaphysis.Core.Renderer
                 // count holds the transform used in the previous iteration, so the next transform
                 // is drawn from that transform's table. The first draw uses transform 0's table.
                 int transformIndex = _currentLayer.Transforms[count].ChaosTable[random1];
+                // A transform whose weighted targets sum to zero has -1 in its table: the chain
+                // starts over from transform 0's table.
+                if (transformIndex < 0)
+                {
+                    count = 0;
+                    continue;
+                }
                 r = coefs[transformIndex, 0] * x + coefs[transformIndex, 1] * y + coefs[transformIndex, 2];
                 u = coefs[transformIndex, 3] * x + coefs[transformIndex, 4] * y + coefs[transformIndex, 5];
                 
