@@ -203,8 +203,15 @@ namespace Metaphysis.Frontend.MainApplication
 
                 FlameLibraryBase flameLibrary = FlameLibraryBase.CreateFlameClassFromFile(fileName);
 
+                // Only the first flame in the file is rendered; a file that can't be read or holds
+                // no flame is reported, and the process ends as after a render.
+                if (flameLibrary == null || flameLibrary.Flames.Count == 0)
+                {
+                    Global.ShowMessage("Cannot render \"" + fileName + "\": the file holds no flame", MessageBoxImage.Hand);
+                    Environment.Exit(0);
+                }
+
                 RenderWindow rw = new RenderWindow();
-                // Only the first flame in the file is rendered; a file with no flames fails here.
                 rw.RenderingControl.AssignedItem = new RenderableItem(flameLibrary.Flames[0]);
 
                 rw.ShowDialog();

@@ -87,12 +87,12 @@ namespace Metaphysis.Frontend.MainApplication
 			if (!di.Exists)
 				di = new DirectoryInfo(Environment.CurrentDirectory);
 			string dn = di.FullName;
-			if (dn.Substring(dn.Length - 2, 1) == @"\")
+			if (dn.EndsWith(@"\"))
 				dn = dn.Substring(0, dn.Length - 1);
 			string fn = fi.Name;
-			// Strips the extension: "a.flam3" becomes "a".
+			// Strips the extension: "a.flam3" becomes "a", and "a..flam3" loses its last dot too.
 			fn = fn.Substring(0, (fi.Name.Length - fi.Extension.Length));
-			if (fn.Substring(fn.Length - 2, 1) == ".")
+			if (fn.EndsWith("."))
 				fn = fn.Substring(0, fn.Length - 1);
 			var path = di.FullName + @"\" + fn + ".restore.metaphysis";
 			return path;

@@ -159,10 +159,14 @@ namespace Metaphysis.Frontend.MainApplication
             {
                 // WM_NCHITTEST packs screen coordinates into lParam as two signed 16-bit halves;
                 // shifting left then right by 16 sign-extends the low half, so negative X on a
-                // monitor left of the primary still comes out negative.
-                int relX = (lParam.ToInt32() << 16) >> 16;
-                int relY = lParam.ToInt32() >> 16;
+                // monitor left of the primary still comes out negative. Only the low 32 bits are
+                // read, since a 64-bit lParam need not fit an int.
+                int relX = (unchecked((int)lParam.ToInt64()) << 16) >> 16;
+                int relY = unchecked((int)lParam.ToInt64()) >> 16;
                 Point point = new Point(relX, relY);
+                // The coordinates are device pixels; Left, Top and the widths below are
+                // device-independent units, so the point is converted first.
+                point = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(point);
 
                 // The coordinates arrive in screen space, so subtracting the window origin makes
                 // them window-relative before comparing against margins and band widths.

@@ -532,6 +532,19 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             if (info.VisualRoot != null)
                 info.VisualRoot.Effect = null;
 
+            // Focus moving on to another weight box keeps the graph, so that box keeps its focus;
+            // the graph is rebuilt once focus leaves the weight boxes.
+            TextBox nextBox = e.NewFocus as TextBox;
+            if (nextBox != null && nextBox.Tag is WeightBindingInfo)
+            {
+                if (AssignedLayer != null)
+                {
+                    Global.UpdatePreview(AssignedLayer.Flame);
+                    Global.UpdateThumbnailOfLayer(AssignedLayer);
+                }
+                return;
+            }
+
             // Redraw rebuilds the whole graph, so the TextBox losing focus is discarded and a
             // fresh one takes its place.
             Redraw();

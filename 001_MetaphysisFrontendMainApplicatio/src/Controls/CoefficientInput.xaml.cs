@@ -140,9 +140,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 			}
 			else
 				(sender as TextBox).Background = Brushes.White;
-			// Values are only applied when someone listens and the change did not come from the
-			// control itself.
-			if ((_dataChanged != null) && (!_noEvent))
+			// Values are only applied when someone listens, a matrix is assigned and the change did
+			// not come from the control itself.
+			if ((_dataChanged != null) && (!_noEvent) && (AssignedTransformMatrix != null))
 			{
 				var newMatrix = AssignedTransformMatrix;
 				if (RelativeInputMode)
@@ -170,15 +170,15 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 							newMatrix.F = valueConvertedToDouble;
 							break;
 					}
-					// Rewrite all six boxes in dot form; guarded so these writes do not re-enter
-					// this branch.
+					// Rewrite the other five boxes in dot form, leaving the one being typed in as it
+					// is; guarded so these writes do not re-enter this branch.
 					_noEvent = true;
-					InputA.Text = newMatrix.A.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputB.Text = newMatrix.B.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputC.Text = newMatrix.C.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputD.Text = newMatrix.D.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputE.Text = newMatrix.E.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputF.Text = newMatrix.F.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputA) InputA.Text = newMatrix.A.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputB) InputB.Text = newMatrix.B.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputC) InputC.Text = newMatrix.C.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputD) InputD.Text = newMatrix.D.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputE) InputE.Text = newMatrix.E.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputF) InputF.Text = newMatrix.F.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
 					_noEvent = false;
 				}
 				else
@@ -206,12 +206,12 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 					}
 					// Same rewrite as in relative mode, here for the vector form.
 					_noEvent = true;
-					InputA.Text = newMatrix.Xx.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputB.Text = newMatrix.Yx.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputC.Text = newMatrix.Ox.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputD.Text = newMatrix.Xy.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputE.Text = newMatrix.Yy.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
-					InputF.Text = newMatrix.Oy.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputA) InputA.Text = newMatrix.Xx.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputB) InputB.Text = newMatrix.Yx.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputC) InputC.Text = newMatrix.Ox.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputD) InputD.Text = newMatrix.Xy.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputE) InputE.Text = newMatrix.Yy.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
+					if (sender != InputF) InputF.Text = newMatrix.Oy.ToString().Replace(Core.Helpers.DecimalSeparator, ".");
 					_noEvent = false;
 				}
 				// ReSharper disable PossibleNullReferenceException

@@ -229,11 +229,15 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             _content.MouseDoubleClick += new MouseButtonEventHandler(OnContentDblClick);
 
             // Needs a Window ancestor when the template is applied. If the control is not under a
-            // Window yet, rootWindow is null.
+            // Window yet, such as in a popup, rootWindow is null and the bounds are left for the
+            // first drag.
             Window rootWindow = FindRootWindow(this);
-            rootWindow.SizeChanged += new SizeChangedEventHandler(OnRootWindowSizeChanged);
-            // Called once directly so the drag bounds exist before any resize happens.
-            OnRootWindowSizeChanged(rootWindow, null);
+            if (rootWindow != null)
+            {
+                rootWindow.SizeChanged += new SizeChangedEventHandler(OnRootWindowSizeChanged);
+                // Called once directly so the drag bounds exist before any resize happens.
+                OnRootWindowSizeChanged(rootWindow, null);
+            }
 
             base.OnApplyTemplate();
         }
@@ -268,9 +272,12 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             {
                 // Keeps the pair summing to 1. Example: setting LabelFieldWidth to 0.3 sets
                 // TextFieldWidth to 0.7.
+                // The lock keeps the other callback out, so both columns are set here.
                 sender.SetValue(TextFieldWidthProperty, 1.0 - (double)e.NewValue);
                         if ((sender as DraggableValueTextbox)._labelColumn != null)
             (sender as DraggableValueTextbox)._labelColumn.Width = new System.Windows.GridLength((double)e.NewValue, System.Windows.GridUnitType.Star);
+                if ((sender as DraggableValueTextbox)._textColumn != null)
+                    (sender as DraggableValueTextbox)._textColumn.Width = new System.Windows.GridLength(1.0 - (double)e.NewValue, System.Windows.GridUnitType.Star);
             }
             else
             {
@@ -278,6 +285,8 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
                 if ((sender as DraggableValueTextbox)._textColumn != null)
                     (sender as DraggableValueTextbox)._textColumn.Width = new System.Windows.GridLength((double)e.NewValue, System.Windows.GridUnitType.Star);
+                if ((sender as DraggableValueTextbox)._labelColumn != null)
+                    (sender as DraggableValueTextbox)._labelColumn.Width = new System.Windows.GridLength(1.0 - (double)e.NewValue, System.Windows.GridUnitType.Star);
             }
 
             
@@ -327,6 +336,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         /// </summary>
         private void OnGlobalMouseUp(object sender, MouseEventArgs e)
         {
+            // The hook handlers added at mouse down are removed again, so they don't pile up.
+            GlobalHookManager.MouseMove -= new System.Windows.Forms.MouseEventHandler(OnGlobalMouseMove);
+            GlobalHookManager.MouseUp -= new System.Windows.Forms.MouseEventHandler(OnGlobalMouseUp);
             _isDragging = false;
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Arrow;
             _content.Cursor = System.Windows.Input.Cursors.Arrow;
@@ -376,6 +388,10 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         private void OnLabelMouseDown(object sender, MouseButtonEventArgs e)
         {
+            // The bounds are read again from the window, which may have moved or had no size yet.
+            Window rootWindow = FindRootWindow(this);
+            if (rootWindow != null)
+                OnRootWindowSizeChanged(rootWindow, null);
             _content.Cursor = System.Windows.Input.Cursors.SizeWE;
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.SizeWE;
             _startScreenVerticalPosition = System.Windows.Forms.Cursor.Position.Y;
@@ -383,8 +399,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             _startValue = Value;
 
             _isDragging = true;
-            // Handlers are added on every mouse down and are never removed in this class, so they
-            // build up with each drag.
+            // Handlers are added on every mouse down and removed on the mouse up.
             GlobalHookManager.MouseMove += new System.Windows.Forms.MouseEventHandler(OnGlobalMouseMove);
             GlobalHookManager.MouseUp += new System.Windows.Forms.MouseEventHandler(OnGlobalMouseUp);
         }
@@ -392,7 +407,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         /// <summary>
         /// Keeps a frame inset: 4 px at the sides, 32 px at the top and 8 px at the bottom. The
-        /// first call sets only the size, so Left and Top stay 0 until a real resize.
+        /// first call sets only the size, so Left and Top stay 0 until a real resize or a drag.
         /// </summary>
         private void OnRootWindowSizeChanged(object sender, SizeChangedEventArgs e)
         {

@@ -130,6 +130,8 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             if (newValue > instance.RangeMax) newValue = instance.RangeMax;
 
             instance.sldValue.Value = newValue;
+            // The lock keeps the slider handler out, so the text box is written here.
+            instance.txtValue.Text = Core.Helpers.LocaleDoubleToString(Math.Round(newValue, instance.Accurancy));
 
             // Output = Value × OutputMultiplier. Example: 0.5 × 100 gives 50. Setting Output calls
             // back here through OnOutputChange, and WPF stops the loop once the value is
@@ -166,8 +168,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
             double newOutput = (double)args.NewValue;
 
-            // Reverses the multiplier. A multiplier of 0 gives infinity or NaN here.
-            instance.SetValue(ValueProperty, newOutput / instance.OutputMultiplier);
+            // Reverses the multiplier. A multiplier of 0 can't be reversed, so Value is kept.
+            if (instance.OutputMultiplier != 0)
+                instance.SetValue(ValueProperty, newOutput / instance.OutputMultiplier);
         }
 
         private static void OnCaptionChange(DependencyObject sender, DependencyPropertyChangedEventArgs args)

@@ -357,18 +357,20 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         /// </summary>
         private void OnGradientSliderPreview(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            if ((this._currentLayer != null) && !this._lockGradient)
+            // Without a snapshot from mouse down (a key moved the slider first) there is nothing to
+            // preview from.
+            if ((this._currentLayer != null) && !this._lockGradient && (this._initialGradient != null))
             {
                 this._livePreviewGradient = new Color[this._initialGradient.Length];
-                // The difference since mouse down drives hue, saturation and lightness. Shift
-                // ignores it and uses the slider's absolute value.
+                // The difference since mouse down drives hue, saturation, lightness and shift, since
+                // the snapshot already holds the earlier edits.
                 double num = (sender as Slider).Value - this._initialGradientSliderValue;
                 if (sender == this.GradientShift)
                 {
                     // Shift rotates the colours by a fraction of the gradient length. With 256
-                    // colours and a value of 0.25 the offset is 64, so colour 200 is taken from
-                    // 264 % 256 = 8. With a value of -0.25, colour 10 comes from -54 + 256 = 202.
-                    int num2 = (int) (this._initialGradient.Length * (sender as Slider).Value);
+                    // colours and a change of 0.25 the offset is 64, so colour 200 is taken from
+                    // 264 % 256 = 8. With a change of -0.25, colour 10 comes from -54 + 256 = 202.
+                    int num2 = (int) (this._initialGradient.Length * num);
                     for (int i = 0; i < this._initialGradient.Length; i++)
                     {
                         int index = i + num2;

@@ -63,8 +63,11 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 						if (suggestedHeight < 1)
 							suggestedHeight = 1;
 
-						// Assigning here re-enters this handler with txtHeight as the sender.
+						// The lock keeps this assignment from re-entering the handler and rewriting
+						// the width being typed; the size is written below from both boxes.
+						_sizeChangeLock = true;
 						txtHeight.Text = suggestedHeight.ToString();
+						_sizeChangeLock = false;
 					}
 					else
 					{
@@ -79,7 +82,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 						if (suggestedWidth < 1)
 							suggestedWidth = 1;
 
+						_sizeChangeLock = true;
 						txtWidth.Text = suggestedWidth.ToString();
+						_sizeChangeLock = false;
 					}
 				}
 			}
@@ -164,12 +169,13 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 			}
 
 			var tgt = txtTarget.Text;
-			var fi = new FileInfo(tgt);
-			var di = fi.Directory;
-			if (!di.Exists)
+			// An empty target names no file, and a drive root has no folder to save in.
+			var fi = string.IsNullOrEmpty(tgt) ? null : new FileInfo(tgt);
+			var di = fi == null ? null : fi.Directory;
+			if (di == null || !di.Exists)
 			{
 				MessageBox.Show(
-					String.Format("The file \"{0}\" cannot be saved in \"{1}\")", fi.Name, di.FullName),
+					String.Format("The file \"{0}\" cannot be saved in \"{1}\")", fi == null ? "" : fi.Name, di == null ? tgt : di.FullName),
 					"Metaphysis",
 					MessageBoxButton.OK,
 					MessageBoxImage.Hand,

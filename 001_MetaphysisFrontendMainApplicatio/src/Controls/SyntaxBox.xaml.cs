@@ -61,7 +61,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         string GetText()
         {
             TextRange txtRange = new TextRange(InputArea.Document.ContentStart, InputArea.Document.ContentEnd);
-            return txtRange.Text;
+            // The last paragraph's line break is not part of the script.
+            string text = txtRange.Text;
+            return text.EndsWith("\r\n") ? text.Substring(0, text.Length - 2) : text;
         }
 
         void OnTextChanged(object sender, TextChangedEventArgs e)
@@ -235,10 +237,10 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             for (int a = 0; a < currentRun.Length; a++)
             {
                 if (detectMatch)
-                {       // We have detected a comment - find out where it ends:
+                {       // We have detected a comment - find out where it ends, at a line break or the closing characters:
                     if (a < currentRun.Length)
                     {
-                        if (currentRun.Substring(a, matchCharacters.Length) == matchCharacters)
+                        if (currentRun[a] == '\r' || currentRun[a] == '\n' || currentRun.Substring(a, matchCharacters.Length) == matchCharacters)
                         {       // Comment has ended
                             HighlightElement element = new HighlightElement();
                             element.StartPosition = run.ContentStart.GetPositionAtOffset(pos, LogicalDirection.Forward);

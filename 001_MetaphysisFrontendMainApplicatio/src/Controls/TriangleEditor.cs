@@ -107,6 +107,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             _grid.SetBinding (GridDrawer.CameraScaleProperty, new Binding ("CameraScale") { Source = this });
 
             InitializeUserCommandInterface ();
+
+            // Each editor gets its own list, since the property's default one is shared by all.
+            CoefficientGroups = new ObservableCollection<CoefficientGroup> ();
         }
 
         #region Privates
@@ -272,8 +275,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             OnScalarPropertyChanged (sender, e);
             tEdit.InvokeGlobalRedraw ();
 
-            // This handler is added every time a non-null Layer is assigned and is never removed.
-            // After N layer changes, each coefficient change runs OnLayerNeedsUpdate N times.
+            // The handler is removed before it is added, so it is attached once however often a
+            // layer is assigned.
+            tEdit.SelectedTriangleCoeffsChanged -= new EventHandler (tEdit.OnLayerNeedsUpdate);
             tEdit.SelectedTriangleCoeffsChanged += new EventHandler (tEdit.OnLayerNeedsUpdate);
 
             // Undo and redo availability is taken from the flame once when the layer is set. After
@@ -477,6 +481,11 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         private void PerformGlobalHitTest (Point point)
         {
+            // Only a triangle under the point gives a target and a mode, so a drag over empty
+            // canvas moves nothing.
+            _groupToChange = null;
+            _desiredInputMode = MouseInputMode.None;
+
             if (PerformHitTestOnToolbar (point)) {
                 SetToolbarVisibility (true);
                 return;
@@ -500,8 +509,10 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 PerformHitTestOnTransform (group, point, idx, false);
                 idx += 1;
             }
-            // FinalCoefficientGroup and FinalPostCoefficientGroup are dereferenced without a null
-            // check. Hit testing assumes DrawLayer has already assigned them.
+            // FinalCoefficientGroup and FinalPostCoefficientGroup exist once DrawLayer has drawn
+            // a layer.
+            if (FinalCoefficientGroup == null)
+                return;
             PerformHitTestOnTransform (FinalCoefficientGroup, point, -1, true);
             PerformHitTestOnTransform (FinalPostCoefficientGroup, point, -2, true);
         }
@@ -624,7 +635,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 				group.IsRotating      = false;
 				group.IsMovingVertex  = false;
 			}
-			// This assumes the final groups exist. It is called on load and on every mouse-up.
+			// The final groups exist once a layer is drawn. It is called on load and on every mouse-up.
+			if (FinalCoefficientGroup == null)
+				return;
 			FinalCoefficientGroup.IsScaling      = false;
 			FinalCoefficientGroup.IsMoving       = false;
 			FinalCoefficientGroup.IsRotating     = false;
@@ -853,7 +866,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             for (int groupIndex = -2; groupIndex < CoefficientGroups.Count; groupIndex++) {
                 bool page_one = false;
                 CoefficientGroup iterGroup = GroupForIndex (groupIndex);
-                if (iterGroup.HitsTriangleArea (point) && iterGroup.Opacity >= 0.5) {
+                if (iterGroup != null && iterGroup.HitsTriangleArea (point) && iterGroup.Opacity >= 0.5) {
                     if (iterGroup.Location.IsPostTransform)
                         page_one = EnablePostTransformEdit;
                     else if (!iterGroup.Location.IsPostTransform)
@@ -1318,14 +1331,15 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         private void OnMouseWheel (object sender, MouseWheelEventArgs e)
         {
-            // One standard wheel notch gives a Delta of ±120, so the factor is 1.2. Scrolling up
+            // One standard wheel notch gives a Delta of ±120, so the factor is 1.2, and a smaller
+            // delta gives the matching part of that step. Scrolling up
             // multiplies the scale by 1.2 and scrolling down divides it by 1.2. The zoom is
             // clamped to [0.2, 10].
-            double delta = e.Delta / 100.0;
+            double delta = Math.Pow (1.2, Math.Abs (e.Delta) / 120.0);
             double scale = CameraScale;
 
-            if (delta < 0)
-                scale /= Math.Abs (delta);
+            if (e.Delta < 0)
+                scale /= delta;
             else // delta 0 is impossible, as it doesn't register a mouse wheel event
                 scale *= delta;
 
@@ -1526,7 +1540,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 case MouseInputMode.ScaleTriangle:
                     double theta = Math.Atan2 (_groupToChange.E - _groupToChange.D, _groupToChange.B - _groupToChange.A);
                     double B0old = Math.Sin (-theta) * _groupToChange.A + Math.Cos (-theta) * _groupToChange.D;
-                    double B0new = Math.Sin (-theta) * (vCursorReading.X - _groupToChange.C + _delta0) + Math.Cos (-theta) * (vCursorReading.Y - _groupToChange.F + _delta0);
+                    double B0new = Math.Sin (-theta) * (vCursorReading.X - _groupToChange.C) + Math.Cos (-theta) * (vCursorReading.Y - _groupToChange.F) + _delta0;
                     // The scale factor is the ratio of the cursor's projection to the current one.
                     // A B0old of 0 gives an infinite or NaN factor.
                     double scale = B0new / B0old;
@@ -1637,7 +1651,8 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 // TransformMatrix instead.
                 baseTransform.PostTransform = new TransformMatrix (baseTransform);
                 g.Opacity = EnablePostTransformEdit ? 0 : 0.75;
-            } else {
+            } else if (!g.Location.IsFinalTransform) {
+                // The final transform is not in the transform list, so it is not removed.
                 Layer.RemoveTransform (g.Location.TransformIndex);
             }
 

@@ -89,7 +89,8 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                     curLineHeight = 0;
                 }
 
-                if (this._rightToLeft)
+                // An unbounded width has no right edge to mirror against.
+                if (this._rightToLeft && !Double.IsPositiveInfinity(availableSize.Width))
                 {
                     curX = availableSize.Width - curX - child.DesiredSize.Width;
                 }
@@ -182,8 +183,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                     if (!first)
                     {
                         // The first child is skipped because curX is still 0 and would otherwise
-                        // be mirrored twice in the same pass.
-                        curX = finalSize.Width - curX - child.DesiredSize.Width;
+                        // be mirrored twice in the same pass. For the others curX holds the
+                        // previous child's left edge, which mirrors back to this child's offset.
+                        curX = finalSize.Width - curX;
                     }
                 }
                 first = false;
@@ -210,8 +212,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 transform.X = curX;
                 transform.Y = curY;
 
-                // In right-to-left mode the cursor moves left by the child's width.
-                curX += child.DesiredSize.Width * (this._rightToLeft ? -1 : 1);
+                // In right-to-left mode the cursor stays on the child's left edge, which the next
+                // child mirrors back.
+                curX += this._rightToLeft ? 0 : child.DesiredSize.Width;
 
                 if (child.DesiredSize.Height > curLineHeight)
                 {
@@ -258,10 +261,11 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 child.Arrange(new Rect(0, 0, child.DesiredSize.Width, child.DesiredSize.Height));
 
                 transform.X = curX;
-                transform.Y = curY;
+                // RightToLeft also makes vertical layout advance upward from the bottom edge
+                // instead of downward from the top.
+                transform.Y = this._rightToLeft ? finalSize.Height - curY - child.DesiredSize.Height : curY;
 
-                // RightToLeft also makes vertical layout advance upward instead of downward.
-                curY += child.DesiredSize.Height * (this._rightToLeft ? -1 : 1);
+                curY += child.DesiredSize.Height;
 
                 if (child.DesiredSize.Width > maxLineWidth)
                 {

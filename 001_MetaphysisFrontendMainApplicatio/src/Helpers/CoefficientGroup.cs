@@ -242,7 +242,7 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
             // Horizontal and vertical lines through O, each spanning −32767 to 32767 px.
             FrameworkHelpers.Move(_originLineX, -ScaleLineTargetLength, uW, ScaleLineTargetLength, uW);
             FrameworkHelpers.Move(_originLineY, uV, -ScaleLineTargetLength, uV, ScaleLineTargetLength);
-            FrameworkHelpers.Move(_circumCircleShape, GridToUICoordinateX(_C) - _circumCircleShape.Width / 2, GridToUICoordinateY(_F) - _circumCircleShape.Width / 2);
+            FrameworkHelpers.Move(_circumCircleShape, GridToUICoordinateX(_C) - diameter / 2, GridToUICoordinateY(_F) - diameter / 2);
             FrameworkHelpers.Move(_vertexDots[0], GetVertexDotX(Ox), GetVertexDotY(Oy));
             FrameworkHelpers.Move(_vertexDots[1], GetVertexDotX(Xx), GetVertexDotY(Xy));
             FrameworkHelpers.Move(_vertexDots[2], GetVertexDotX(Yx), GetVertexDotY(Yy));

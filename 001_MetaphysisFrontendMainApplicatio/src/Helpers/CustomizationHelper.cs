@@ -55,7 +55,7 @@ namespace Metaphysis.Frontend.MainApplication.Helpers
 	{
 		public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
 		{
-			if (Type.GetTypeCode(sourceType) == Type.GetTypeCode(typeof(CoefficientGroup))) return true;
+			if (sourceType == typeof(string)) return true;
 			return base.CanConvertFrom(context, sourceType);
 		}
 
@@ -77,7 +77,7 @@ namespace Metaphysis.Frontend.MainApplication.Helpers
 
 		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
 		{
-			if (value == null) return new CoefficientGroup();
+			if (value == null) return destinationType == typeof(string) ? (object)"" : new CoefficientGroup();
 			if (value is CoefficientGroup)
 				return this.ConvertToString(value as CoefficientGroup);
 
