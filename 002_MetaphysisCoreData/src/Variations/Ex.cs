@@ -22,8 +22,10 @@ namespace Metaphysis.Core.Data.Variations {
             // The cubes of sin(a+r) and cos(a-r) are added for x and subtracted for y.
             var tmp_sx = sin(a + r); // Used (a+r) here because they only share (sin)
             var tmp_cy = cos(a - r); // Used (a-r) here because they only share (cos) 
-            sum_x += vvar * (r * (tmp_sx * tmp_sx * tmp_sx + tmp_cy * tmp_cy * tmp_cy));
-            sum_y += vvar * (r * (tmp_sx * tmp_sx * tmp_sx - tmp_cy * tmp_cy * tmp_cy));
+            var p0 = tmp_sx * tmp_sx * tmp_sx;
+            var p1 = tmp_cy * tmp_cy * tmp_cy;
+            sum_x += vvar * (r * (p0 + p1));
+            sum_y += vvar * (r * (p0 - p1));
         }
         #endregion
     }

@@ -676,7 +676,7 @@ namespace Metaphysis.Core.Renderer
             Bitmap fixedBitmap = new Bitmap(layerBitmap.Width, layerBitmap.Height, PixelFormat.Format24bppRgb);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(fixedBitmap);
             var color = _lastFullFrameLayer.Background;
-            System.Drawing.Brush bsh = new SolidBrush(System.Drawing.Color.FromArgb(color.R, _lastFullFrameLayer.Background.G, _lastFullFrameLayer.Background.B));
+            System.Drawing.Brush bsh = new SolidBrush(System.Drawing.Color.FromArgb(color.R, color.G, color.B));
             g.FillRectangle(bsh, new Rectangle(0, 0, layerBitmap.Width, layerBitmap.Height));
                         
             g.DrawImage(layerBitmap, 0, 0);
