@@ -63,7 +63,7 @@ namespace Metaphysis.Logging
       if (File.Exists(Environment.CurrentDirectory + "\\messages.log"))
       {
         try { File.Delete(Environment.CurrentDirectory + "\\messages.log"); }
-        catch (Exception ex) { if (ex != null) ex = null; } // a folder that can't be written keeps it
+        catch (Exception) { } // a folder that can't be written keeps it
       }
         
 
@@ -335,7 +335,7 @@ namespace Metaphysis.Logging
               System.Windows.Application.Current.Dispatcher.BeginInvoke((Action<MessageRecord>)
                 ((record) =>
                 {
-                  _targetCollection.Add(rec);
+                  _targetCollection.Add(record);
                 }),
                 rec);
             }
@@ -345,7 +345,7 @@ namespace Metaphysis.Logging
             _collectionDispatcher.BeginInvoke((Action<MessageRecord>)
                 ((record) =>
                 {
-                  _targetCollection.Add(rec);
+                  _targetCollection.Add(record);
                 }),
                 rec);
           }
