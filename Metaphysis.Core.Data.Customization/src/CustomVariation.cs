@@ -193,17 +193,17 @@ namespace Metaphysis.Core.Data.Customization
 				return false;
 
 			// Makes sure the last section is flushed by ending on a tag line.
-			if (!lines[lines.Count - 1].TrimStart(new char[] {}).StartsWith("<?"))
+			if (!lines[lines.Count - 1].TrimStart().StartsWith("<?"))
 				lines.Add("<?end>"); // Add a dummy line starting with an ending tag if it isn't added already
 
 			for (int l = 0; l < lines.Count; ++l)
 			{
 				string line   = lines[l].Replace("\r", "");
-				string line64 = lines[l].TrimStart(new char[] {});
+				string trimmedLine = lines[l].TrimStart();
 				
 				// A tag line closes the section collected so far and stores it under the previous
 				// mode before switching.
-				if (line64.StartsWith("<?"))
+				if (trimmedLine.StartsWith("<?"))
 				{
 					// Save prior code to the right place
 					if (mode < 2) // Only check these in prepare and calculate modes
@@ -269,7 +269,7 @@ namespace Metaphysis.Core.Data.Customization
 							break;
 					}
 					
-					TagInfo t = ParseTag(line64);
+					TagInfo t = ParseTag(trimmedLine);
 					switch (t.Name.ToLower())
 					{
 						case "prepare":   mode = 0; break;
@@ -348,8 +348,7 @@ namespace Metaphysis.Core.Data.Customization
 			try {
 				File.WriteAllText(fileName, code, Encoding.Default);
 			}
-			catch (Exception e) {
-                e = null;
+			catch (Exception) {
 				return false;
 			}
 			return true;

@@ -46,7 +46,7 @@ namespace Metaphysis.Core.Data.Customization
 					VariationBase varObj = module.GetInstance() as VariationBase;
 					if (varObj == null)
 						throw new InvalidOperationException("The module \"" + module.Name + "\" cannot be loaded as a custom variation");
-					Core.Data.VariationBase.RegisterVariation(varObj);
+					VariationBase.RegisterVariation(varObj);
 					break;
 				
 				case ModuleType.SamplerKernel:
@@ -86,7 +86,7 @@ namespace Metaphysis.Core.Data.Customization
 					VariationBase varObj = module.GetInstance() as VariationBase;
 					if (varObj == null)
 						throw new InvalidOperationException("The module \"" + module.Name + "\" is not a custom variation");
-					Core.Data.VariationBase.UnregisterVariation(varObj);
+					VariationBase.UnregisterVariation(varObj);
 					break;
 				
 				case ModuleType.SamplerKernel:
@@ -128,7 +128,7 @@ namespace Metaphysis.Core.Data.Customization
 					VariationBase varObj = module.GetInstance() as VariationBase;
 					if (varObj == null)
 						throw new InvalidOperationException("The module \"" + module.Name + "\" is not a custom variation");
-					Core.Data.VariationBase.UnregisterVariation(varObj);
+					VariationBase.UnregisterVariation(varObj);
 					break;
 				
 				case ModuleType.SamplerKernel:

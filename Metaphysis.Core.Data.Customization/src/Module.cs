@@ -157,7 +157,7 @@ namespace Metaphysis.Core.Data.Customization
 				{
 					// Each compiler message becomes Warning or Critical; Notice is never produced
 					// here.
-					_errors.Add(new ModuleCompileError((ErrorLevel)(results.Errors[i].IsWarning ? (int)ErrorLevel.Warning : (int)ErrorLevel.Critical),
+					_errors.Add(new ModuleCompileError(results.Errors[i].IsWarning ? ErrorLevel.Warning : ErrorLevel.Critical,
 					                               "Line " + results.Errors[i].Line + " - " + results.Errors[i].ErrorText));
 					                               
 					                               
