@@ -53,8 +53,8 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         private Color[] _initialGradient;
         private Color[] _livePreviewGradient;
         private MetaphysisColorMap _newColorMap;
-        private static ComposeModeVisual[] _composeModes = new ComposeModeVisual[] { new ComposeModeVisual("Normal", ComposeModes.Normal), new ComposeModeVisual("Multiply", ComposeModes.Multiplacative), 
-            new ComposeModeVisual("Screen", ComposeModes.Summing), new ComposeModeVisual("Soft light", ComposeModes.Soft), new ComposeModeVisual("Hard light", ComposeModes.Hard), new ComposeModeVisual("Sum", ComposeModes.Sum), new ComposeModeVisual("Difference", ComposeModes.Difference) };
+        private static ComposeModeVisual[] _composeModes = new ComposeModeVisual[] { new ComposeModeVisual("Normal", ComposeModes.Normal), new ComposeModeVisual("Multiply", ComposeModes.Multiply), 
+            new ComposeModeVisual("Screen", ComposeModes.Screen), new ComposeModeVisual("Soft light", ComposeModes.SoftLight), new ComposeModeVisual("Hard light", ComposeModes.HardLight), new ComposeModeVisual("Sum", ComposeModes.Add), new ComposeModeVisual("Difference", ComposeModes.Subtract) };
 
         private static void OnLayerChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e) => 
             (sender as LayerPropertyControl).UpdateLayer(e.NewValue as MetaphysisLayer);

@@ -137,11 +137,7 @@ namespace Metaphysis.Core.Data
                     }
                     catch (Exception ex)
                     {
-                        if (ex != null)
-                        {
-                            MetaphysisLog.Log(MessageImportance.High, "Exception occured when trying to read property value from property container: " + ex.Message + " (property=\"" + propertyDescriptor.ToString() + "\", ownertype=\"" + this.GetType().ToString() + "\")");
-                            ex = null;
-                        }
+                        MetaphysisLog.Log(MessageImportance.High, "Exception occured when trying to read property value from property container: " + ex.Message + " (property=\"" + propertyDescriptor.ToString() + "\", ownertype=\"" + this.GetType().ToString() + "\")");
                     }
                 });
                 return value;
@@ -164,11 +160,7 @@ namespace Metaphysis.Core.Data
                     }
                     catch (Exception ex)
                     {
-                        if (ex != null)
-                        {
-                            MetaphysisLog.Log(MessageImportance.High, "Exception occured when trying to write property value to property container: " + ex.Message + " (property=\"" + propertyDescriptor.ToString() + "\", ownertype=\"" + this.GetType().ToString() + "\", newvalue=\"" + value + "\")");
-                            ex = null;
-                        }
+                        MetaphysisLog.Log(MessageImportance.High, "Exception occured when trying to write property value to property container: " + ex.Message + " (property=\"" + propertyDescriptor.ToString() + "\", ownertype=\"" + this.GetType().ToString() + "\", newvalue=\"" + value + "\")");
                     }
                 });
         }

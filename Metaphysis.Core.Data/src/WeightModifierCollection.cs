@@ -40,12 +40,10 @@ namespace Metaphysis.Core.Data
         public string ToXMLAttributeData()
         {
             string result = "";
-            double dblItem;
             int n = 1;
             foreach (double item in this)
             {
-                dblItem = (double)item;
-                result += Helpers.ScalarToString(dblItem);
+                result += Helpers.ScalarToString(item);
                 if (n < Count) result += " ";
                 n++;
             }

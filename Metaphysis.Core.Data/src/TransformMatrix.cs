@@ -339,9 +339,9 @@ namespace Metaphysis.Core.Data
 
         public static List<string> EnumVariables()
         {
-            List<string> libValues = new List<string>();
-            foreach(string variable in _defaults.Keys) libValues.Add(variable);
-            return libValues;
+            List<string> names = new List<string>();
+            foreach(string variable in _defaults.Keys) names.Add(variable);
+            return names;
         }
 
         /// <summary>
@@ -352,7 +352,7 @@ namespace Metaphysis.Core.Data
         {
             VariationBase var = null;
             try { var = System.Reflection.Assembly.GetAssembly(typeof(VariationBase)).CreateInstance("Metaphysis.Core.Data.Variations." + name, true) as VariationBase; }
-            catch (Exception ex) { if (ex != null) ex = null; }
+            catch (Exception) { }
             if (var == null)
             {
                 Type t = null;
@@ -429,9 +429,9 @@ namespace Metaphysis.Core.Data
             return NameOf(this) + "=" + this.Value.ToString().Replace(Helpers.DecimalSeparator, ".");
         }
 
-        public string ToString(int accurancy)
+        public string ToString(int accuracy)
         {
-            return NameOf(this) + "=" + Math.Round(this.Value, accurancy).ToString().Replace(Helpers.DecimalSeparator, ".");
+            return NameOf(this) + "=" + Math.Round(this.Value, accuracy).ToString().Replace(Helpers.DecimalSeparator, ".");
         }
 
         public static double sin(double a) { return Math.Sin(a); }

@@ -45,16 +45,16 @@ namespace Metaphysis.Core.Data {
             this.Flames = new List<MetaphysisFlame>();
             this.Flames.Add(flame);
             var files = dir.GetFiles();
-            MetaphysisFlame _flame;
+            MetaphysisFlame otherFlame;
             foreach (var f in files) {
                 // The full names are compared as exact text, so a relative path is recognised but
                 // the same file reached by a path of different case would be loaded twice.
                 if (f.FullName != file.FullName) {
                     if (f.Extension.ToLower() == ".metaphysis" || f.Extension.ToLower() == "metaphysis") {
-                        _flame = GetMetaFlameFromFile(f.FullName);
-                        _flame.DesiredTarget = dir.FullName + "\\" + _flame.Name + ".bmp";
+                        otherFlame = GetMetaFlameFromFile(f.FullName);
+                        otherFlame.DesiredTarget = dir.FullName + "\\" + otherFlame.Name + ".bmp";
                         // Every flame except the one from the chosen file is added as a clone.
-                        this.Flames.Add(_flame.Clone() as MetaphysisFlame);
+                        this.Flames.Add(otherFlame.Clone() as MetaphysisFlame);
                     }
                 }
             }
@@ -101,23 +101,21 @@ namespace Metaphysis.Core.Data {
         static bool IsDirectory(string path) {
             // Only the first check can return true; an existing file or a path that cannot be
             // built gives false.
-            bool result = false; ;
+            bool result = false;
             try {
                 var di = new DirectoryInfo(path);
                 result = di.Exists;
                 if (result == true) {
                     return true;
                 }
-            } catch (Exception e) {
-                e = null;
+            } catch (Exception) {
                 result = false;
             }
             try {
                 var fi = new FileInfo(path);
                 result = fi.Exists;
 
-            } catch (Exception e) {
-                e = null;
+            } catch (Exception) {
                 result = false;
             }
             return false;
@@ -341,7 +339,7 @@ namespace Metaphysis.Core.Data {
         internal static new TransformObject ParseTransform(XmlNode node, MetaphysisLayer parentLayer) {
             if (node == null) return null;
             var xform = new TransformObject(parentLayer);
-            double _d = 0.0; // Used as a temp conversion helper variable
+            double value = 0.0; // Used as a temp conversion helper variable
             // Variable values are held back and applied only after all the attributes are read, so
             // they come after the variations listed in the same node, whatever the order of the
             // attributes.
@@ -354,16 +352,16 @@ namespace Metaphysis.Core.Data {
             foreach (XmlAttribute att in node.Attributes) {
                 switch (att.Name.ToLower()) {
                     case "weight":
-                        FlameLibraryBase.ParseDoubleScalar(att.Value, out _d);
-                        xform.Weight = _d;
+                        FlameLibraryBase.ParseDoubleScalar(att.Value, out value);
+                        xform.Weight = value;
                         break;
                     case "symmetry":
-                        FlameLibraryBase.ParseDoubleScalar(att.Value, out _d);
-                        xform.Symmetry = _d;
+                        FlameLibraryBase.ParseDoubleScalar(att.Value, out value);
+                        xform.Symmetry = value;
                         break;
                     case "color":
-                        FlameLibraryBase.ParseDoubleScalar(att.Value, out _d);
-                        xform.Color = _d;
+                        FlameLibraryBase.ParseDoubleScalar(att.Value, out value);
+                        xform.Color = value;
                         break;
                     case "coefs":
                         xform.Transform = new TransformMatrix(xform, att.Value, false);
@@ -377,8 +375,8 @@ namespace Metaphysis.Core.Data {
                         MetaphysisLog.Log(MessageImportance.High, "This flame specified the \"plotmode\" attribute in " + nodeName + " which is deceprated. It will be ignored");
                         break;
                     case "opacity":
-                        FlameLibraryBase.ParseDoubleScalar(att.Value, out _d);
-                        xform.Opacity = _d;
+                        FlameLibraryBase.ParseDoubleScalar(att.Value, out value);
+                        xform.Opacity = value;
                         break;
                     case "post":
                         xform.PostTransform = new TransformMatrix(xform, att.Value, false);
@@ -387,16 +385,16 @@ namespace Metaphysis.Core.Data {
                         // Check if this attribute is a variation
                         if (VariationBase.IsRegisteredVariation(att.Name)) {
                             var variation = VariationBase.InstanceFromName(att.Name);
-                            FlameLibraryBase.ParseDoubleScalar(att.Value, out _d);
-                            variation.Value = _d;
+                            FlameLibraryBase.ParseDoubleScalar(att.Value, out value);
+                            variation.Value = value;
                             xform.Variations.Add(variation);
                         } else if (VariationBase.IsRegisteredVariable(att.Name)) {
                             var varPair = new VarPair {
                                 Name = att.Name,
                                 Value = VariationBase.GetDefaultVariableValue(att.Name)
                             };
-                            FlameLibraryBase.ParseDoubleScalar(att.Value, out _d);
-                            varPair.Value = _d;
+                            FlameLibraryBase.ParseDoubleScalar(att.Value, out value);
+                            varPair.Value = value;
                             varPairs.Add(varPair);
                         } else {
                             MetaphysisLog.Log(MessageImportance.High, "Invalid attribute in " + nodeName + ": " + att.Name);

@@ -219,8 +219,8 @@ namespace Metaphysis.Core.Data
                     ParseDoubleScalar(s[0], out vx);
                     ParseDoubleScalar(s[1], out vy);
                 }
-                catch(Exception e)
-                { if (e != null) e = null; }
+                catch(Exception)
+                { }
             }            
         }
 
@@ -276,7 +276,7 @@ namespace Metaphysis.Core.Data
                    vy = (byte)Math.Round(255 * y);
                    vz = (byte)Math.Round(255 * z);                
                 }
-                catch(Exception e){ if (e != null) e = null; } //Silently skip invalid values
+                catch(Exception){ } //Silently skip invalid values
             }
         }
 
@@ -376,8 +376,8 @@ namespace Metaphysis.Core.Data
             // A transform missing from its parent's Transforms list gets an IndexOf result of -1,
             // which is how the final transform is labelled.
             int xformIndex = transform._parentLayer.Transforms.IndexOf(transform);
-            bool IsFinal = (xformIndex < 0) || (xformIndex >= transform._parentLayer.Transforms.Count);
-            string xformSuffix = transform._parentLayer.Flame.Name + "\\" + transform._parentLayer.Name + "\\" + (IsFinal ? "Final transform" : "Transform " + xformIndex);
+            bool isFinal = (xformIndex < 0) || (xformIndex >= transform._parentLayer.Transforms.Count);
+            string xformSuffix = transform._parentLayer.Flame.Name + "\\" + transform._parentLayer.Name + "\\" + (isFinal ? "Final transform" : "Transform " + xformIndex);
             MetaphysisLog.Log(xformSuffix + ": Sanity check started...");
 
             // These checks only log and never change the values, so out-of-range data is still
@@ -428,10 +428,8 @@ namespace Metaphysis.Core.Data
                 // "could not load".
                 doc.LoadXml(content);
             }
-            catch(Exception ex)
+            catch(Exception)
             {
-                if(ex != null)
-                {} //Handling exception to allow release build compile
                 return null;
             }
 
@@ -597,7 +595,7 @@ namespace Metaphysis.Core.Data
         {
             if (node == null) return null;
 
-            bool shouldDefaultName = false;
+            bool invalidSize = false;
 
             MetaphysisFlame flame = new MetaphysisFlame();
             // IsInitializing is set for the whole attribute and child parse and cleared only on
@@ -640,11 +638,11 @@ namespace Metaphysis.Core.Data
                         double x, y;
                         ParseDoubleVector2(attribute.Value, out x, out y);
                         // Zero comes from both a malformed and an explicit zero size, and either
-                        // aborts the whole flame through shouldDefaultName.
+                        // aborts the whole flame through invalidSize.
                         if ((x <= 0.0) || (y <= 0.0))
                         {
                             MetaphysisLog.Log(MessageImportance.High, "Invalid size attribute: \"" + attribute.Value + "\"");
-                            shouldDefaultName = true;
+                            invalidSize = true;
                             break;                            
                         }
                         flame.Size = new System.Windows.Point(x, y);
@@ -705,7 +703,7 @@ namespace Metaphysis.Core.Data
                 }
                 // Checked after every attribute, so a bad size throws away the flame being built
                 // and returns a blank one straight away.
-                if (shouldDefaultName)
+                if (invalidSize)
                 {
                     return new MetaphysisFlame();                    
                 }
@@ -715,20 +713,20 @@ namespace Metaphysis.Core.Data
             // from 1, and -1 marks the final transform.
             _xformCounter = 1;
 
-            foreach (XmlNode node2 in node.ChildNodes)
+            foreach (XmlNode childNode in node.ChildNodes)
             {
-                if (node2.Name.ToLower() == "xform")
+                if (childNode.Name.ToLower() == "xform")
                 {
-                    TransformObject t = ParseTransform(node2, layer);
+                    TransformObject t = ParseTransform(childNode, layer);
                     if (t != null) layer.Transforms.Add(t);
                     // This increment is cancelled by the reset to 0 at the end of the loop, so
                     // every xform after the first is labelled 0.
                     _xformCounter++;
                 }
-                else if (node2.Name.ToLower() == "finalxform")
+                else if (childNode.Name.ToLower() == "finalxform")
                 {
                     _xformCounter = -1;
-                    TransformObject t = ParseTransform(node2, layer);
+                    TransformObject t = ParseTransform(childNode, layer);
                     if (t != null) layer.FinalTransform = t;
                     // The final transform is enabled when any of the three differs from its
                     // default. It is still parsed and stored when disabled, and FinalTransform
@@ -745,17 +743,17 @@ namespace Metaphysis.Core.Data
                     //I decided that it'd be worth a few more milliseconds while parsing to save many hours of puzzling why's the image messed
                     //up these days :). This may cost a few milliseconds WHILE RENDERING, but that should rather be a priority now.
                 }
-                else if (node2.Name.ToLower() == "palette")
+                else if (childNode.Name.ToLower() == "palette")
                 {
                     // All whitespace is stripped so the colour map gets one continuous string,
                     // however the palette text was wrapped in the file.
-                    MetaphysisColorMap map = new MetaphysisColorMap(node2.InnerText.Replace("\r", "").Replace("\n", "").Replace(" ", "").Replace("\t", ""));
+                    MetaphysisColorMap map = new MetaphysisColorMap(childNode.InnerText.Replace("\r", "").Replace("\n", "").Replace(" ", "").Replace("\t", ""));
                     layer.ColorMap = map;
                 }
                 else 
                 { 
                     // Any unexpected child element is logged and skipped; the rest of the flame is kept.
-                    MetaphysisLog.Log(MessageImportance.High, "Unknown node type: \"" + node2.Name + "\"");
+                    MetaphysisLog.Log(MessageImportance.High, "Unknown node type: \"" + childNode.Name + "\"");
                     continue;
                 }
                 _xformCounter = 0;
@@ -783,7 +781,7 @@ namespace Metaphysis.Core.Data
             double t = 0.0;
             // Variable values are collected first and applied after the loop, so they are set only
             // once all variations on this transform have been added, whatever the attribute order.
-            List<VarPair> ls = new List<VarPair>();
+            List<VarPair> pendingVariables = new List<VarPair>();
             string xformSuffix = "transform " + _xformCounter + " of " + parentLayer.Name;
             if (_xformCounter < 0) xformSuffix = "final transform of " + parentLayer.Name;
 
@@ -844,7 +842,7 @@ namespace Metaphysis.Core.Data
                                 p.Value = VariationBase.GetDefaultVariableValue(attribute.Name);
                                 ParseDoubleScalar(attribute.Value, out t);
                                 p.Value = t;
-                                ls.Add(p);
+                                pendingVariables.Add(p);
                             }
                             else
                             {
@@ -856,7 +854,7 @@ namespace Metaphysis.Core.Data
                 }
             }
 
-            foreach (VarPair p in ls)
+            foreach (VarPair p in pendingVariables)
             {
                 transform.SetVariable(p.Name, p.Value);
             }

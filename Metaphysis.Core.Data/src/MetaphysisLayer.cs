@@ -363,7 +363,7 @@ namespace Metaphysis.Core.Data
         /// The last layer is the pivot layer; it supplies the background and is the only layer
         /// written in the common flame format. Throws when the flame has no layers.
         /// </summary>
-        public MetaphysisLayer PivotLayer { get { int mainLayerIndex = _layers.Count - 1; return _layers[mainLayerIndex]; } }
+        public MetaphysisLayer PivotLayer { get { return _layers[_layers.Count - 1]; } }
         public Color PivotBackground { get { return PivotLayer.Background; } }
 
         private List<MetaphysisFlame> _undoCache = new List<MetaphysisFlame>();
@@ -587,13 +587,13 @@ namespace Metaphysis.Core.Data
         /// </summary>
         public void CopyToClipboard()
         {
-            string compressedXML;
+            string clipboardText;
             if (_layers.Count > 1)
-                compressedXML = Compression.Compress(ToXML(false));
+                clipboardText = Compression.Compress(ToXML(false));
             else
-                compressedXML = ToXML(false).Replace("\n", "\r\n");
+                clipboardText = ToXML(false).Replace("\n", "\r\n");
 
-            System.Windows.Clipboard.SetText(compressedXML, TextDataFormat.Text);
+            System.Windows.Clipboard.SetText(clipboardText, TextDataFormat.Text);
         }
         public bool PasteFromClipboard()
         {
@@ -627,30 +627,30 @@ namespace Metaphysis.Core.Data
         public bool PasteFromClipboard(out string xml, out bool isApophysisFormat)
         {
             ActionDelegate parsingAction;
-            string cdata;
-            string cdataz;
+            string xmlText;
+            string clipboardText;
             System.Xml.XmlDocument doc;
 
             if (System.Windows.Clipboard.ContainsText(TextDataFormat.Text))
             {
                 doc = new System.Xml.XmlDocument();
                 doc.XmlResolver = null;
-                cdata = "";
-                cdataz = "";
+                xmlText = "";
+                clipboardText = "";
                 if (!Helpers.TryExecute(() =>
                 {
-                    cdataz = (string)System.Windows.Clipboard.GetData(System.Windows.DataFormats.Text);
+                    clipboardText = (string)System.Windows.Clipboard.GetData(System.Windows.DataFormats.Text);
                 })) { isApophysisFormat = false; xml = ""; return false; }
-                // Plain text fails to decompress and leaves cdata empty, so it is parsed as XML
+                // Plain text fails to decompress and leaves xmlText empty, so it is parsed as XML
                 // by the fallback below.
-                Helpers.TryExecute(() => { cdata = Compression.Decompress(cdataz); });
+                Helpers.TryExecute(() => { xmlText = Compression.Decompress(clipboardText); });
 
-                parsingAction = () => { doc.LoadXml(cdata); };
+                parsingAction = () => { doc.LoadXml(xmlText); };
                 if (!Helpers.TryExecute(parsingAction))
                 {
                     // Decompression failed or gave text that will not load as XML, so the raw
                     // clipboard text is parsed instead.
-                    cdata = cdataz;
+                    xmlText = clipboardText;
                     if (!Helpers.TryExecute(parsingAction)) { isApophysisFormat = false; xml = ""; return false; }
                 }
                 if (doc.ChildNodes != null)
@@ -658,7 +658,7 @@ namespace Metaphysis.Core.Data
                         if (doc.ChildNodes[0].ChildNodes != null)
                         {
                             isApophysisFormat = (doc.ChildNodes[0].ChildNodes[0].Name.ToLower() != "layer");
-                            xml = cdata;
+                            xml = xmlText;
                             return true;
                         }
                         else { isApophysisFormat = false; xml = ""; return false; }

@@ -13,12 +13,6 @@ namespace Metaphysis.Core.Data {
         Saturation = 9,
         Lightness = 10,
         Color = 11,
-        Multiplacative = Multiply,
-        Summing = Screen,
-        Soft = SoftLight,
-        Hard = HardLight,
-        Sum = Add,
-        Difference = Subtract,
     }
 
     /// <summary>

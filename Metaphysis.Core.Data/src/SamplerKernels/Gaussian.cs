@@ -7,7 +7,7 @@ namespace Metaphysis.Core.Data.SamplerKernels {
     public class Gaussian : SamplerKernelBase {
 
         private double sigma; // Standard deviation of the bell curve
-        private double my; // Average value of the bell curve
+        private double mean; // Average value of the bell curve
         private double area;
         private double sqrt2pi;
 
@@ -25,7 +25,7 @@ namespace Metaphysis.Core.Data.SamplerKernels {
             // The curve widens as brightness falls; a brightness of zero makes sigma infinite.
             sigma = 6.0 / brightness;
             // With area 8, oversample 2 and density 1 the peak sits at 4/1600 = 0.0025.
-            my = Math.Abs(oversample * oversample / (area * 200.0 * density));
+            mean = Math.Abs(oversample * oversample / (area * 200.0 * density));
             sqrt2pi = Math.Sqrt(2.0 * Math.PI);
         }
 
@@ -33,7 +33,7 @@ namespace Metaphysis.Core.Data.SamplerKernels {
             // Maps an input of 0..1024 onto -4..4, so 512 lands on 0.
             double px = (inputValue * (1.0 / 128.0) - 4);
             double height = 1.0 / (sigma * sqrt2pi);
-            double value = height * Math.Exp(-0.5 * sqr((px - my) / (sigma)));
+            double value = height * Math.Exp(-0.5 * sqr((px - mean) / (sigma)));
             // The result is scaled by a fixed factor of 4.6.
             return value * (23.0 / 5.0);
         }

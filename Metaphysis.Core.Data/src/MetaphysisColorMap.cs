@@ -86,9 +86,8 @@ namespace Metaphysis.Core.Data
                     g = Convert.ToByte(green, 16);
                     b = Convert.ToByte(blue, 16);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    if (ex != null) ex = null;
                 }
                 Color c = Color.FromRgb(r, g, b);
                 this.Add(c);
@@ -120,7 +119,7 @@ namespace Metaphysis.Core.Data
         {
             get
             {
-                MetaphysisColorMap libValues = new MetaphysisColorMap();
+                MetaphysisColorMap colorMap = new MetaphysisColorMap();
                 double f = 0;
                 Color c1 = Helpers.RandomColor();
                 Color c2;
@@ -130,11 +129,11 @@ namespace Metaphysis.Core.Data
                     for (int j = 0; j < 16; j++)
                     {
                         f = (double)j / 16;
-                        libValues.Add(Helpers.LerpColor(c1, c2, f));
+                        colorMap.Add(Helpers.LerpColor(c1, c2, f));
                     }
                     c1 = c2;
                 }
-                return libValues;
+                return colorMap;
             }
         }
 
@@ -178,17 +177,17 @@ namespace Metaphysis.Core.Data
 
     public abstract class ColorMapGenerator
     {
-        private static ObservableCollection<ColorMapGenerator> _regCMGs = new ObservableCollection<ColorMapGenerator>();
+        private static ObservableCollection<ColorMapGenerator> _registeredGenerators = new ObservableCollection<ColorMapGenerator>();
         private MetaphysisColorMap _cmap = null;
 
         public static void RegisterColorMapGenerator(ColorMapGenerator instance)
         {
-            _regCMGs.Add(instance);
+            _registeredGenerators.Add(instance);
         }
 
         public static void UnregisterColorMapGenerator(ColorMapGenerator instance)
         {
-            _regCMGs.Remove(instance);
+            _registeredGenerators.Remove(instance);
         }
 
         /// <summary>

@@ -213,18 +213,18 @@ namespace Metaphysis.Core.Data
         public TransformObject Clone()
         {
             _lockEvents = true;
-            TransformObject trn = new TransformObject(_parent as MetaphysisLayer);
-            trn._lockEvents = true;
-            trn.Weight = Weight;
-            trn.Symmetry = Symmetry;
-            trn.Color = Color;
-            trn.Transform = new TransformMatrix(trn, Transform);
-            trn.PostTransform = new TransformMatrix(trn, PostTransform);
+            TransformObject copy = new TransformObject(_parent as MetaphysisLayer);
+            copy._lockEvents = true;
+            copy.Weight = Weight;
+            copy.Symmetry = Symmetry;
+            copy.Color = Color;
+            copy.Transform = new TransformMatrix(copy, Transform);
+            copy.PostTransform = new TransformMatrix(copy, PostTransform);
             for (int i = 0; i < WeightModifiers.Count; i++)
             {
                 // Modifier objects are added by reference, so the clone shares them with this
                 // transform.
-                trn.WeightModifiers.Add(WeightModifiers[i]);
+                copy.WeightModifiers.Add(WeightModifiers[i]);
             }
             for (int i = 0; i < Variations.Count; i++)
             {
@@ -232,14 +232,14 @@ namespace Metaphysis.Core.Data
                 // copied below, once every variation that owns them is there.
                 VariationBase var = VariationBase.InstanceFromName(VariationBase.NameOf(Variations[i]));
                 var.Value = Variations[i].Value;
-                trn.Variations.Add(var);
+                copy.Variations.Add(var);
             }
             foreach (string variable in PossibleVariables)
-                trn.SetVariable(variable, VariableValueByName(variable));
-            trn.Opacity = Opacity;
+                copy.SetVariable(variable, VariableValueByName(variable));
+            copy.Opacity = Opacity;
             this._lockEvents = false;
-            trn._lockEvents = false;
-            return trn;
+            copy._lockEvents = false;
+            return copy;
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace Metaphysis.Core.Data
             return s.Trim();
         }
 
-        public string ToString(int accurancy)
+        public string ToString(int accuracy)
         {
             string s = "";
             int numberOfVariations = 0;
@@ -281,7 +281,7 @@ namespace Metaphysis.Core.Data
             {
                 if (Variations[i].Value != 0)
                 {
-                    s += Variations[i].ToString(accurancy) + " ";
+                    s += Variations[i].ToString(accuracy) + " ";
                     numberOfVariations++;
                 }
             }

@@ -71,10 +71,10 @@ namespace Metaphysis.Core {
         /// the cast to byte.
         /// </summary>
         public static System.Windows.Media.Color LerpColor(System.Windows.Media.Color a, System.Windows.Media.Color b, double p) {
-            var r = (byte)((double)a.R + (p * ((double)b.R - (double)a.R)));
-            var g = (byte)((double)a.G + (p * ((double)b.G - (double)a.G)));
-            var _b = (byte)((double)a.B + (p * ((double)b.B - (double)a.B)));
-            var ac = (byte)((double)a.A + (p * ((double)b.A - (double)a.A)));
+            var r = (byte)(a.R + (p * (b.R - a.R)));
+            var g = (byte)(a.G + (p * (b.G - a.G)));
+            var _b = (byte)(a.B + (p * (b.B - a.B)));
+            var ac = (byte)(a.A + (p * (b.A - a.A)));
             return System.Windows.Media.Color.FromArgb(ac, r, g, _b);
         }
 
@@ -96,7 +96,7 @@ namespace Metaphysis.Core {
         public static bool TryExecute(Delegate action) {
             try {
                 action.DynamicInvoke();
-            } catch (Exception e) {
+            } catch (Exception) {
                 return false;
             }
             return true;
