@@ -56,7 +56,7 @@ namespace Metaphysis.Core.Renderer
         private bool _isRenderingFlag = false;
         private bool _isStoppedFlag = false;
         private bool _isSuspendedFlag = false;
-        private bool _surpressEventsFlag = false;
+        private bool _suppressEventsFlag = false;
 
         private int _numThreadsAssigned = _defaultNumThreads;
 
@@ -143,7 +143,7 @@ namespace Metaphysis.Core.Renderer
 
         private void RaiseOnProgress(object sender, double progress)
         {
-            if (_surpressEventsFlag)
+            if (_suppressEventsFlag)
                 return;
 
             if (OnProgress != null)
@@ -152,7 +152,7 @@ namespace Metaphysis.Core.Renderer
 
         private void RaiseOnComplete(object sender)
         {
-            if (_surpressEventsFlag)
+            if (_suppressEventsFlag)
                 return;
 
             if (OnComplete != null)
@@ -163,7 +163,7 @@ namespace Metaphysis.Core.Renderer
         {
             // Every worker thread calls this, but OnBegin is raised only once per render. The flag
             // is reset in FinalizeRenderer.
-            if (_onBeginWasRaised || _surpressEventsFlag)
+            if (_onBeginWasRaised || _suppressEventsFlag)
                 return;
 
             if (OnBegin != null)
@@ -199,11 +199,11 @@ namespace Metaphysis.Core.Renderer
             // The density is measured from the iterations actually done, so a stopped render
             // reports less than was requested.
             _actualDensity = WorkingDensity();
-            if (_surpressEventsFlag == false)
+            if (_suppressEventsFlag == false)
                 SampleBuffersToBitmap();
 
             //assign a copy of the current bitmap to the 'last full render output'
-            if (_currentFrameBitmap != null || _surpressEventsFlag == false)
+            if (_currentFrameBitmap != null || _suppressEventsFlag == false)
             {
                 _lastFullFrameBitmap = _currentFrameBitmap.Clone();
                 _lastFullFrameLayer = _currentLayer;
@@ -320,7 +320,7 @@ namespace Metaphysis.Core.Renderer
             _currentLayer = layer;
             _threadDispatcher = dispatcher;
             _isRenderingFlag = true;
-            _surpressEventsFlag = false;
+            _suppressEventsFlag = false;
             // A synchronous render uses a single worker, numbered 0.
             _numThreadsAssigned = NumThreadsAssigned = 1;
             
@@ -390,7 +390,7 @@ namespace Metaphysis.Core.Renderer
             _currentLayer = layer;
             _threadDispatcher = dispatcher;
             _isRenderingFlag = true;
-            _surpressEventsFlag = false;
+            _suppressEventsFlag = false;
             // Thread numbers index the progress arrays, which are sized to the thread count here.
             _numThreadsAssigned = NumThreadsAssigned = numThreads;
             _progressValues = new double[numThreads];
@@ -469,7 +469,7 @@ namespace Metaphysis.Core.Renderer
         {
             // Events are suppressed first, so the stop that follows raises no OnComplete and skips
             // sampling.
-            _surpressEventsFlag = true;
+            _suppressEventsFlag = true;
             StopAsynchroniousRender();
         }
 
@@ -676,8 +676,8 @@ namespace Metaphysis.Core.Renderer
             Bitmap fixedBitmap = new Bitmap(layerBitmap.Width, layerBitmap.Height, PixelFormat.Format24bppRgb);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(fixedBitmap);
             var color = _lastFullFrameLayer.Background;
-            System.Drawing.Brush bsh = new SolidBrush(System.Drawing.Color.FromArgb(color.R, color.G, color.B));
-            g.FillRectangle(bsh, new Rectangle(0, 0, layerBitmap.Width, layerBitmap.Height));
+            System.Drawing.Brush brush = new SolidBrush(System.Drawing.Color.FromArgb(color.R, color.G, color.B));
+            g.FillRectangle(brush, new Rectangle(0, 0, layerBitmap.Width, layerBitmap.Height));
                         
             g.DrawImage(layerBitmap, 0, 0);
 
@@ -688,11 +688,11 @@ namespace Metaphysis.Core.Renderer
 
             g.Dispose();
             fixedBitmap.Dispose();
-            bsh.Dispose();
+            brush.Dispose();
             layerBitmap.Dispose();
             g = null;
             fixedBitmap = null;
-            bsh = null;
+            brush = null;
             layerBitmap = null;
         }
 
@@ -706,16 +706,14 @@ namespace Metaphysis.Core.Renderer
                 throw new InvalidOperationException("Renderer is already assigned");
             }
             
-            int oversample = 0;
-
             // The accumulation buffer is the frame size times the oversample factor. For example,
             // oversample 2 at 640x480 gives a 1280x960 buffer of Vector4 cells.
-            oversample = (int)_currentLayer.Flame.InvokePropertyDescriptorGet(MetaphysisFlame.OversampleProperty, _threadDispatcher) * width;
-            int oversampleV = (int)_currentLayer.Flame.InvokePropertyDescriptorGet(MetaphysisFlame.OversampleProperty, _threadDispatcher) * height;
+            int bufferWidth = (int)_currentLayer.Flame.InvokePropertyDescriptorGet(MetaphysisFlame.OversampleProperty, _threadDispatcher) * width;
+            int bufferHeight = (int)_currentLayer.Flame.InvokePropertyDescriptorGet(MetaphysisFlame.OversampleProperty, _threadDispatcher) * height;
             _layerName = (string)_currentLayer.Flame.InvokePropertyDescriptorGet(MetaphysisFlame.NameProperty, _threadDispatcher) + "\\" + (string)_currentLayer.InvokePropertyDescriptorGet(MetaphysisLayer.NameProperty, _threadDispatcher);
 
-            _bufferSize.u = oversample;
-            _bufferSize.v = oversampleV;
+            _bufferSize.u = bufferWidth;
+            _bufferSize.v = bufferHeight;
             _frameSize = new Vector2(width, height);
             try
             {
@@ -728,9 +726,8 @@ namespace Metaphysis.Core.Renderer
                 // buffer is left null.
                 _currentFrameBitmapBuffer = new Vector4[(int)_bufferSize.u * (int)_bufferSize.v];
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e = null;
                 System.Windows.Forms.MessageBox.Show("Not enough memory", "Metaphysis", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 _currentFrameBitmapBuffer = null;
 
@@ -752,7 +749,7 @@ namespace Metaphysis.Core.Renderer
             ImageSampler sampler = new ImageSampler(_currentFrameBitmapBuffer, _bufferSize, _frameSize, _actualDensity, oversample, filterSize, kernel);
 
             if (_threadDispatcher == null)
-                sampler.SampleToPixels(ref _currentFrameBitmapSampledBuffer, gamma, gammaTreshold, Math.Pow(2, zoom), _scale, vibrancy, brightness); ;
+                sampler.SampleToPixels(ref _currentFrameBitmapSampledBuffer, gamma, gammaTreshold, Math.Pow(2, zoom), _scale, vibrancy, brightness);
             if (_threadDispatcher != null)
                 _threadDispatcher.Invoke(new ActionDelegate(delegate
                 {
@@ -788,13 +785,13 @@ namespace Metaphysis.Core.Renderer
 
         private void RenderThreadRunner(object rti)
         {
-            Random rand2;
+            Random random;
             // Seeds each thread's generator from the clock and its thread number inside a shared
             // lock, so threads started within one tick still differ.
             lock ("newrandom")
             {
                 DateTime now = DateTime.Now;
-                rand2 = new Random((int)now.Ticks + ((RenderThreadInfo)rti).ThreadNum);
+                random = new Random((int)now.Ticks + ((RenderThreadInfo)rti).ThreadNum);
             }
 
             RenderThreadInfo rinfo = (RenderThreadInfo)rti;
@@ -838,17 +835,17 @@ namespace Metaphysis.Core.Renderer
             int ch = (int)_bufferSize.v;
 
             // Zoom is a power of two, so zoom 1 doubles the magnification and zoom -1 halves it.
-            double zvar = Math.Pow(2, zoom);
+            double zoomFactor = Math.Pow(2, zoom);
             // Rotation is given in degrees and applied with its sign reversed. Center Y is negated
             // below as well.
-            double anggl = -rotate * Math.PI / 180.0;
+            double angle = -rotate * Math.PI / 180.0;
             // Half the visible width in flame units, which shrinks as scale or zoom grows.
-            double left = (double)_frameSize.u / (_scale * zvar);
-            double top = (double)_frameSize.v / (_scale * zvar);
-            double sinv = Math.Sin(anggl);
-            double cosv = Math.Cos(anggl);
-            double cenx = (double)center.X;
-            double ceny = (double)(-center.Y);
+            double left = _frameSize.u / (_scale * zoomFactor);
+            double top = _frameSize.v / (_scale * zoomFactor);
+            double sinv = Math.Sin(angle);
+            double cosv = Math.Cos(angle);
+            double cenx = center.X;
+            double ceny = -center.Y;
 
             // Each thread takes an equal share of the total. For example, 1,600,000 iterations on
             // 16 threads gives 100,000 per thread. A synchronous render runs the whole total on
@@ -860,12 +857,12 @@ namespace Metaphysis.Core.Renderer
             _lastIPS = _averageIPS = 0;
             MetaphysisLog.Log(MessageImportance.Verbose, _layerName + ": Managed rendering thread #" + threadNum + " enters calculation loop until it calculated " + loopcount + " points");
             RaiseOnBegin(this);
-            double r = rand2.NextDouble() * 2 - 1;
-            double u = rand2.NextDouble() * 2 - 1;
+            double r = random.NextDouble() * 2 - 1;
+            double u = random.NextDouble() * 2 - 1;
             double x = new Random().NextDouble() * 2 - 1;
             double y = new Random().NextDouble() * 2 - 1;
-            double t = rand2.NextDouble();
-            int count = 0;
+            double t = random.NextDouble();
+            int previousTransform = 0;
             //original algorithm.
             
             for (uint i = 0; i < loopcount; i++)
@@ -892,22 +889,22 @@ namespace Metaphysis.Core.Renderer
                 }
 
                 //choose random transform
-                int random1 = rand2.Next(0, 1023);
-                // count holds the transform used in the previous iteration, so the next transform
+                int tableSlot = random.Next(0, _chaosTableSize - 1);
+                // previousTransform holds the transform used in the previous iteration, so the next transform
                 // is drawn from that transform's table. The first draw uses transform 0's table.
-                int transformIndex = _currentLayer.Transforms[count].ChaosTable[random1];
+                int transformIndex = _currentLayer.Transforms[previousTransform].ChaosTable[tableSlot];
                 // A transform whose weighted targets sum to zero has -1 in its table: the chain
                 // starts over from transform 0's table.
                 if (transformIndex < 0)
                 {
-                    count = 0;
+                    previousTransform = 0;
                     continue;
                 }
                 r = coefs[transformIndex, 0] * x + coefs[transformIndex, 1] * y + coefs[transformIndex, 2];
                 u = coefs[transformIndex, 3] * x + coefs[transformIndex, 4] * y + coefs[transformIndex, 5];
                 
                 for (int f = 0; f < numvars[transformIndex]; f++)
-                    varnumProc[transformIndex, f]((double)r, (double)u, ref vx, ref vy);
+                    varnumProc[transformIndex, f](r, u, ref vx, ref vy);
 
                 //apply the final transform; its variations replace the point
                 double finalX = finalVariationsCount > 0 ? 0 : vx;
@@ -949,7 +946,7 @@ namespace Metaphysis.Core.Renderer
                 int colorIndex = (int)Math.Max(0, Math.Min(Math.Floor(t * (double)colorCount), 255));
 
                 //prob. check
-                if ((xi >= 0) && (xi < cw) && (yi >= 0) && (yi < ch) && (i >= 20) && (rand2.NextDouble() < prob[transformIndex]))
+                if ((xi >= 0) && (xi < cw) && (yi >= 0) && (yi < ch) && (i >= 20) && (random.NextDouble() < prob[transformIndex]))
                 {
                     // All worker threads add into the same accumulation buffer, so each pixel
                     // update is done under this lock.
@@ -964,7 +961,7 @@ namespace Metaphysis.Core.Renderer
                     }
                 }
 
-                count = transformIndex;
+                previousTransform = transformIndex;
                 
                 // The iteration counters are shared with the statistics thread and the density
                 // estimate, so they are updated under a lock.

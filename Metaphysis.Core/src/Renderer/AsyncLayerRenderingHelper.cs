@@ -25,7 +25,7 @@ namespace Metaphysis.Core.Renderer
         private ObservableCollection<MetaphysisLayer> _layers = new ObservableCollection<MetaphysisLayer>();
         private int _width;
         private int _height;
-        private uint _threads = 1;
+        private uint _layerCount = 1;
         private double _density = 5.0;
         private Dispatcher _dispatcher;
         private bool _running = false;
@@ -49,15 +49,15 @@ namespace Metaphysis.Core.Renderer
             _progressValues[jobIndex] = progress;
             uint actualAverageIterationsPerSecond = 0;
             int max_time = 0;
-            for (int i = 0; i < _threads; i++)
+            for (int i = 0; i < _layerCount; i++)
             {
                 progValue += _progressValues[i];
                 actualAverageIterationsPerSecond += _renderers[i].AverageIterationsPerSecond;
                 // The remaining time is taken from the slowest renderer, not the average.
                 max_time = Math.Max((int)_renderers[i].TimeRemaining.TotalSeconds, max_time);
             }
-            progValue /= _threads;
-            actualAverageIterationsPerSecond /= _threads;
+            progValue /= _layerCount;
+            actualAverageIterationsPerSecond /= _layerCount;
             this.TimeRemaining = TimeSpan.FromSeconds(max_time);
             this.AverageIterationsPerSecond = actualAverageIterationsPerSecond;
             this.RaiseOnProgress(this, progValue);
@@ -74,7 +74,7 @@ namespace Metaphysis.Core.Renderer
             bool fullCompletion = true;
             _progressComplete[jobIndex] = true;
             // Composition begins only once every renderer has reported completion.
-            for (int i = 0; i < _threads; i++)
+            for (int i = 0; i < _layerCount; i++)
             {
                 fullCompletion &= _progressComplete[i];
             }
@@ -83,7 +83,7 @@ namespace Metaphysis.Core.Renderer
                 MetaphysisLog.Log(MessageImportance.Regular, _jobID + ":All layer rendering threads completed - beginning composition");
                 List<byte[]> buffers = new List<byte[]>();
                 List<ComposeData> cdatas = new List<ComposeData>();
-                for (int i = 0; i < _threads; i++)
+                for (int i = 0; i < _layerCount; i++)
                 {
                     ManagedRenderer s = _renderers[i];
                     MetaphysisLayer l = _layers[i];
@@ -169,11 +169,11 @@ namespace Metaphysis.Core.Renderer
             _density = density;
             _dispatcher = dispatcher;
             _background = flame.PivotLayer.Background;
-            // Each layer gets its own renderer, so _threads counts layers, not CPU threads.
-            _threads = (uint)_layers.Count;
-            _renderers = new ManagedRenderer[_threads];
-            _progressComplete = new bool[_threads];
-            _progressValues = new double[_threads];
+            // Each layer gets its own renderer.
+            _layerCount = (uint)_layers.Count;
+            _renderers = new ManagedRenderer[_layerCount];
+            _progressComplete = new bool[_layerCount];
+            _progressValues = new double[_layerCount];
             _jobID = flame.Name;
             MetaphysisLog.Log(MessageImportance.Regular, _jobID + ": Initialized asynchronious layer renderer");
             MetaphysisLog.Log(MessageImportance.Regular, _jobID + ": Configured asynchronious layer renderer: it will render " + _layers.Count + " layers where each layer has a size of " + _width + "x" + _height + "pixels and a point density of " + _density);
@@ -202,12 +202,12 @@ namespace Metaphysis.Core.Renderer
             {
                 // Sixteen threads are shared among the layers, with at least one each. For
                 // example, 3 layers get 5 threads each.
-                jobThreadCount = (int)Math.Max(1, Math.Floor(16.0 / this._threads));
+                jobThreadCount = (int)Math.Max(1, Math.Floor((double)ManagedRenderer.DefaultThreadCount / this._layerCount));
             }
             MetaphysisLog.Log(MessageImportance.Regular, this._jobID + ": Calculated thread count for renderer instances: each instance get " + jobThreadCount + " threads");
             // A render started again waits for every layer anew.
-            _progressComplete = new bool[_threads];
-            for (int i = 0; i < _threads; i++)
+            _progressComplete = new bool[_layerCount];
+            for (int i = 0; i < _layerCount; i++)
             {
                 this._renderers[i] = new ManagedRenderer();
                 _renderers[i].Tag = i;
@@ -234,7 +234,7 @@ namespace Metaphysis.Core.Renderer
         /// </summary>
         public void Pause()
         {
-            for (int i = 0; i < _threads; i++)
+            for (int i = 0; i < _layerCount; i++)
             {
                 _renderers[i].IsAsynchroniousRenderSuspended = true;
             }
@@ -245,7 +245,7 @@ namespace Metaphysis.Core.Renderer
         /// </summary>
         public void Resume()
         {
-            for (int i = 0; i < _threads; i++)
+            for (int i = 0; i < _layerCount; i++)
             {
                 _renderers[i].IsAsynchroniousRenderSuspended = false;
             }
@@ -256,7 +256,7 @@ namespace Metaphysis.Core.Renderer
         /// </summary>
         public void Stop()
         {
-            for (int i = 0; i < _threads; i++)
+            for (int i = 0; i < _layerCount; i++)
             {
                 _renderers[i].StopAsynchroniousRender();
             }
@@ -301,7 +301,7 @@ namespace Metaphysis.Core.Renderer
                 return 0.0;
             }
             // This assumes every renderer runs at the same density as the first.
-            return this._renderers[0].WorkingDensity() * (double)_threads;
+            return this._renderers[0].WorkingDensity() * _layerCount;
         }
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace Metaphysis.Core.Renderer
             // unflattened bitmap with its alpha.
             var outputTargetBitmap = new Bitmap(drawBitmap.Width, drawBitmap.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             Graphics graphics = Graphics.FromImage(outputTargetBitmap);
-            System.Drawing.Brush brush = new SolidBrush(System.Drawing.Color.FromArgb((int)this._background.R,(int)this._background.G,(int)this._background.B));
+            System.Drawing.Brush brush = new SolidBrush(System.Drawing.Color.FromArgb(this._background.R,this._background.G,this._background.B));
             graphics.FillRectangle(brush, new Rectangle(0, 0, drawBitmap.Width, drawBitmap.Height));
 
             graphics.DrawImage(drawBitmap, 0, 0);
