@@ -100,15 +100,15 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
 		private void OnSelectedTarget(object sender, RoutedEventArgs e)
 		{
-			var sfd = new System.Windows.Forms.SaveFileDialog();
-			sfd.Filter = "Windows Bitmap (*.bmp)|*.bmp|JPEG (*.jpg;*.jpeg)|*.jpg;*.jpeg|Portable Network Graphic (*.png)|*.png|All files (*.*)|*.*";
-			sfd.Title = "Select render target...";
+			var dialog = new System.Windows.Forms.SaveFileDialog();
+			dialog.Filter = "Windows Bitmap (*.bmp)|*.bmp|JPEG (*.jpg;*.jpeg)|*.jpg;*.jpeg|Portable Network Graphic (*.png)|*.png|All files (*.*)|*.*";
+			dialog.Title = "Select render target...";
 			// The dialog result is ignored. An empty FileName is what marks a cancel.
-			sfd.ShowDialog();
+			dialog.ShowDialog();
 
-			if (!string.IsNullOrEmpty(sfd.FileName))
+			if (!string.IsNullOrEmpty(dialog.FileName))
 			{
-				txtTarget.Text = sfd.FileName;
+				txtTarget.Text = dialog.FileName;
 			}
 		}
 
@@ -155,8 +155,8 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 				return;
 			}
 
-			var quality1 = Core.Helpers.LocaleStringToDouble(txtCustomQuality.Text);
-			if (double.IsNaN(quality1))
+			var quality = Core.Helpers.LocaleStringToDouble(txtCustomQuality.Text);
+			if (double.IsNaN(quality))
 			{
 				MessageBox.Show(
 					"Please enter numeric values for the size fields",
@@ -168,14 +168,14 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 				return;
 			}
 
-			var tgt = txtTarget.Text;
+			var target = txtTarget.Text;
 			// An empty target names no file, and a drive root has no folder to save in.
-			var fi = string.IsNullOrEmpty(tgt) ? null : new FileInfo(tgt);
+			var fi = string.IsNullOrEmpty(target) ? null : new FileInfo(target);
 			var di = fi == null ? null : fi.Directory;
 			if (di == null || !di.Exists)
 			{
 				MessageBox.Show(
-					String.Format("The file \"{0}\" cannot be saved in \"{1}\")", fi == null ? "" : fi.Name, di == null ? tgt : di.FullName),
+					String.Format("The file \"{0}\" cannot be saved in \"{1}\")", fi == null ? "" : fi.Name, di == null ? target : di.FullName),
 					"Metaphysis",
 					MessageBoxButton.OK,
 					MessageBoxImage.Hand,
@@ -188,9 +188,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 			AssignedItem.RenderWidth = width;
 			AssignedItem.RenderHeight = height;
 			AssignedItem.Flame.Size = new Point(width, height);
-			AssignedItem.Flame.Quality = quality1;
+			AssignedItem.Flame.Quality = quality;
 			AssignedItem.Flame.Oversample = oversample;
-			AssignedItem.TargetFileName = tgt;
+			AssignedItem.TargetFileName = target;
 
 			// Closed is raised only after Render returns.
 			AssignedItem.Render();

@@ -11,15 +11,15 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
     /// <summary>
     /// Cached after the first call, so every later caller receives the same list instance.
     /// </summary>
-    private static List<GradientPresetVisual> _resg;
+    private static List<GradientPresetVisual> _builtinGradients;
 
     // Parse from Resources
     public static List<GradientPresetVisual> ParseUGRFromRes() {
       // The built-in resource is parsed only once; later edits to the returned list stick for
       // every caller.
-      if (_resg == null) _resg = ParseUGRFromString(Properties.Resources.builtin_gradients);
+      if (_builtinGradients == null) _builtinGradients = ParseUGRFromString(Properties.Resources.builtin_gradients);
 
-      return _resg;
+      return _builtinGradients;
     }
 
     // Parse from Path
@@ -60,10 +60,10 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
         } else if (added && !ingrad) {
           // Whichever comes first decides the token: a space before a colon is skipped as a word,
           // and a colon closes a section name.
-          int l_next = NextPosition(cleanString, ' ', offset);
-          int gt_next = NextPosition(cleanString, ':', offset);
+          int nextSpace = NextPosition(cleanString, ' ', offset);
+          int nextColon = NextPosition(cleanString, ':', offset);
 
-          if (l_next < gt_next) {
+          if (nextSpace < nextColon) {
             ReadUntilCharOrEof(cleanString, ' ', ref offset, out eof);
             continue;
           }
@@ -90,12 +90,12 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
         }
 
         if (ingrad) {
-          int l_next = NextPosition(cleanString, ' ', offset);
-          int gt_next = NextPosition(cleanString, ':', offset);
+          int nextSpace = NextPosition(cleanString, ' ', offset);
+          int nextColon = NextPosition(cleanString, ':', offset);
 
           // A space before any colon means a key=value pair; otherwise the brace that ends the
           // gradient is reached.
-          if (l_next < gt_next) {
+          if (nextSpace < nextColon) {
             string tag = ReadUntilCharOrEof(cleanString, ' ', ref offset, out eof);
 
             var value = ParseValuePair(tag);
@@ -199,11 +199,11 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
 
     private static string Serialize(string data) {
       data = data.Replace('\r', ' ').Replace('\t', ' ');
-      var data1 = data.Split(new char[] { '\n' });
+      var lines = data.Split(new char[] { '\n' });
 
       string cleanString = "";
 
-      foreach (var line in data1) {
+      foreach (var line in lines) {
         if (line.Trim() == "") continue;
 
         cleanString += line.Trim() + ' ';
@@ -215,36 +215,36 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
     // N-Char-Parse
     private static string ReadUntilCharOrEof(string data, char stop, ref int offset, out bool eof) {
       // A stop character inside quotes is kept; the quote marks themselves are dropped.
-      string return_string = "";
-      bool l_ignore = false;
+      string result = "";
+      bool inQuotes = false;
 
       for (int i = offset; i < data.Length; i++) {
         char x = data[i];
 
         if (x == '"') {
-          l_ignore = !l_ignore;
+          inQuotes = !inQuotes;
           continue;
         }
 
         if (x != stop) {
-          return_string += x;
+          result += x;
           continue;
         }
 
-        if (l_ignore) {
-          return_string += x;
+        if (inQuotes) {
+          result += x;
           continue;
         }
 
         eof = false;
         offset = i + 1;
-        return return_string;
+        return result;
       }
 
       // With no stop found, the offset goes to the end and the whole remainder is returned.
       offset = data.Length;
       eof = true;
-      return return_string;
+      return result;
     }
 
     // next "char" position

@@ -253,20 +253,20 @@ namespace Metaphysis.Frontend.MainApplication
             // overlap.
             _windowMenu.SetValue(Panel.ZIndexProperty, 101);
 
-            Button b = new Button();
-            b.Style = (Style)Application.Current.FindResource("ChromeMinButton");
-            b.Click += new RoutedEventHandler(OnChromeMinButtonClick);
-            _windowMenu.Children.Add(b);
+            Button minButton = new Button();
+            minButton.Style = (Style)Application.Current.FindResource("ChromeMinButton");
+            minButton.Click += new RoutedEventHandler(OnChromeMinButtonClick);
+            _windowMenu.Children.Add(minButton);
 
-            Button bb = new Button();
-            bb.Style = (Style)Application.Current.FindResource("ChromeMaxButton");
-            bb.Click += new RoutedEventHandler(OnChromeMaxButtonClick);
-            _windowMenu.Children.Add(bb);
+            Button maxButton = new Button();
+            maxButton.Style = (Style)Application.Current.FindResource("ChromeMaxButton");
+            maxButton.Click += new RoutedEventHandler(OnChromeMaxButtonClick);
+            _windowMenu.Children.Add(maxButton);
 
-            Button bbb = new Button();
-            bbb.Style = (Style)Application.Current.FindResource("ChromeCloseButton");
-            bbb.Click += new RoutedEventHandler(OnChromeCloseButtonClick);
-            _windowMenu.Children.Add(bbb);
+            Button closeButton = new Button();
+            closeButton.Style = (Style)Application.Current.FindResource("ChromeCloseButton");
+            closeButton.Click += new RoutedEventHandler(OnChromeCloseButtonClick);
+            _windowMenu.Children.Add(closeButton);
 
             RootControl.Children.Add(_windowMenu);
         }
@@ -313,9 +313,9 @@ namespace Metaphysis.Frontend.MainApplication
             Placeholder.Margin = new Thickness(0, 0, 0, 1);
 
             Style s = (Style)this.FindResource("TabRowButtonRoot");
-            foreach (TabItem t2 in tbModes.Items)
+            foreach (TabItem tab in tbModes.Items)
             {
-                t2.Style = s;
+                tab.Style = s;
             }
             
         }
@@ -357,8 +357,7 @@ namespace Metaphysis.Frontend.MainApplication
             double result = 0;
             foreach (UIElement c in t.Children)
             {
-                double newWidth = ((TabItem)c).ActualWidth;
-                result += newWidth;
+                result += ((TabItem)c).ActualWidth;
             }
             return result;
         }
@@ -464,15 +463,15 @@ namespace Metaphysis.Frontend.MainApplication
 
         private void OnToolbarOpenClick(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog dilog = new System.Windows.Forms.OpenFileDialog();
-            dilog.Filter = "Metaphysis Parameters (*.metaphysis)|*.metaphysis|Apophysis Parameters (*.flame;*.flam3;*.flam4)|*.flame;*.flam3;*.flam4|All files (*.*)|*.*";
-            dilog.Title = "Open parameters...";
-            dilog.ShowDialog();
+            System.Windows.Forms.OpenFileDialog dialog = new System.Windows.Forms.OpenFileDialog();
+            dialog.Filter = "Metaphysis Parameters (*.metaphysis)|*.metaphysis|Apophysis Parameters (*.flame;*.flam3;*.flam4)|*.flame;*.flam3;*.flam4|All files (*.*)|*.*";
+            dialog.Title = "Open parameters...";
+            dialog.ShowDialog();
 
             // Cancelling the dialog leaves FileName empty, so nothing is opened.
-            if (!string.IsNullOrEmpty(dilog.FileName))
+            if (!string.IsNullOrEmpty(dialog.FileName))
             {
-                OpenFlame(dilog.FileName);
+                OpenFlame(dialog.FileName);
             }
         }
 
@@ -553,10 +552,10 @@ namespace Metaphysis.Frontend.MainApplication
                 return;
             }
 
-            bool lastOpenedFlame = Global.Settings.RememberLastOpened;
+            bool rememberLastOpened = Global.Settings.RememberLastOpened;
             string lastOpenedFlamePath = Global.Settings.LastOpenedFlame;
             
-            if (lastOpenedFlame && !string.IsNullOrEmpty(lastOpenedFlamePath))
+            if (rememberLastOpened && !string.IsNullOrEmpty(lastOpenedFlamePath))
             {
                 OpenFlame(lastOpenedFlamePath);
                 return;

@@ -211,10 +211,10 @@ namespace Metaphysis.Frontend.MainApplication
                     Environment.Exit(0);
                 }
 
-                RenderWindow rw = new RenderWindow();
-                rw.RenderingControl.AssignedItem = new RenderableItem(flameLibrary.Flames[0]);
+                RenderWindow renderWindow = new RenderWindow();
+                renderWindow.RenderingControl.AssignedItem = new RenderableItem(flameLibrary.Flames[0]);
 
-                rw.ShowDialog();
+                renderWindow.ShowDialog();
                 // Exits the process after the render window closes so the main window is never
                 // created in render-only mode.
                 Environment.Exit(0);

@@ -285,9 +285,9 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             tEdit._undoMenu.IsEnabled = (e.NewValue as MetaphysisLayer).Flame.CanUndo;
             tEdit._redoMenu.IsEnabled = (e.NewValue as MetaphysisLayer).Flame.CanRedo;
 
-            var butBase = tEdit.FindToolbarButton (ToolbarItem.ModeFX);
-            if (butBase != null)
-                (butBase as ToggleButton).IsChecked = (e.NewValue as MetaphysisLayer).EnableFinalTransform;
+            var finalButton = tEdit.FindToolbarButton (ToolbarItem.ModeFX);
+            if (finalButton != null)
+                (finalButton as ToggleButton).IsChecked = (e.NewValue as MetaphysisLayer).EnableFinalTransform;
 
             // This preselects the first group so that mouse-down math has a target. Because
             // DrawLayer adds the normal groups first, this is the layer's first non-post transform
@@ -519,11 +519,11 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         private void PerformHitTestOnTransform (CoefficientGroup group, Point point, int index, bool final)
         {
-            Point blab = group.BarycentricCoordinates (point);
+            Point barycentric = group.BarycentricCoordinates (point);
             string text = ((final) ? ("Final transform") : ("Transform " + index));
             if (group.Location.IsPostTransform)
                 text += " [Post]";
-            text += ": " + (blab.X).ToString () + "; " + (blab.Y).ToString ();
+            text += ": " + (barycentric.X).ToString () + "; " + (barycentric.Y).ToString ();
 
             group.IsRotating = false;
             group.IsScaling = false;
@@ -534,10 +534,10 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             if (group.HitsTriangleArea (point) && group.Opacity >= 0.5) {
                 // Post triangles are editable only while post-transform editing is on. Normal
                 // triangles are always editable.
-                bool page_one = (group.Location.IsPostTransform && EnablePostTransformEdit);
-                if (page_one || !group.Location.IsPostTransform) {
-                    RotateEdge thedge;
-                    bool hitRotate = group.HitsRotationEdge (point, out thedge);
+                bool editable = (group.Location.IsPostTransform && EnablePostTransformEdit);
+                if (editable || !group.Location.IsPostTransform) {
+                    RotateEdge rotateEdge;
+                    bool hitRotate = group.HitsRotationEdge (point, out rotateEdge);
                     bool hitScale = group.HitsScaleEdge (point);
 
                     Vertex v;
@@ -559,11 +559,11 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                         Cursor = Application.Current.FindResource ("PanCursor") as Cursor;
                     } else if (hitRotate) {
                         FlushHitTestFlagsForAllTransforms ();
-                        text += "rotate(" + thedge.ToString ().ToLower () + ")";
+                        text += "rotate(" + rotateEdge.ToString ().ToLower () + ")";
                         group.IsRotating = true;
                         _desiredInputMode = MouseInputMode.RotateTriangle;
 
-                        _rotateEdge = thedge;
+                        _rotateEdge = rotateEdge;
                         _vertex = Vertex.None;
                         _groupToChange = group;
                         Cursor = Application.Current.FindResource ("RotateCursor") as Cursor;
@@ -864,15 +864,15 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             // overwrite earlier hits, so a normal or post triangle wins over a final one here.
             // That is the opposite of PerformGlobalHitTest.
             for (int groupIndex = -2; groupIndex < CoefficientGroups.Count; groupIndex++) {
-                bool page_one = false;
+                bool editable = false;
                 CoefficientGroup iterGroup = GroupForIndex (groupIndex);
                 if (iterGroup != null && iterGroup.HitsTriangleArea (point) && iterGroup.Opacity >= 0.5) {
                     if (iterGroup.Location.IsPostTransform)
-                        page_one = EnablePostTransformEdit;
+                        editable = EnablePostTransformEdit;
                     else if (!iterGroup.Location.IsPostTransform)
-                        page_one = true;
+                        editable = true;
 
-                    if (page_one)
+                    if (editable)
                         group = iterGroup;
                 }
             }
@@ -1150,46 +1150,46 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         private void OnToolbarButtonClick (object sender, RoutedEventArgs e)
         {
             ToolbarItemInfo info = (ToolbarItemInfo)(sender as ButtonBase).Tag;
-            CoefficientGroup gContext = GroupForIndex (_lastClickedTriangle);
+            CoefficientGroup contextGroup = GroupForIndex (_lastClickedTriangle);
 
             if (info.IsCheckable)
                 ToolbarButtonInCheckableGroupClickCallback (info.ItemType, info.CheckableGroup);
 
             switch (info.ItemType) {
                 case ToolbarItem.AddTransform:
-                    AddTransformAction (gContext);
+                    AddTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.CloneTransform:
-                    CloneTransformAction (gContext);
+                    CloneTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.RemoveTransform:
-                    RemoveTransformAction (gContext);
+                    RemoveTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.Copy:
-                    CopyTransformAction (gContext);
+                    CopyTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.Paste:
-                    PasteTransformAction (gContext);
+                    PasteTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.HorzFlip:
-                    HFlipTransformAction (gContext);
+                    HFlipTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.VertFlip:
-                    VFlipTransformAction (gContext);
+                    VFlipTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.RotateLeft:
-                    LRotateTransformAction (gContext);
+                    LRotateTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.RotateRight:
-                    RRotateTransformAction (gContext);
+                    RRotateTransformAction (contextGroup);
                     break;
 
                 case ToolbarItem.Pointer:
@@ -1223,7 +1223,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
 
         private void OnMenuItemClick (object sender, RoutedEventArgs e)
         {
-            CoefficientGroup gContext = _menuItemGroupContext;
+            CoefficientGroup contextGroup = _menuItemGroupContext;
 
             switch (((ContextMenuItem)(sender as MenuItem).Tag)) {
                 case ContextMenuItem.ResetLayer:
@@ -1231,27 +1231,27 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                     break;
 
                 case ContextMenuItem.ResetTriangle:
-                    ResetTransformAction (gContext);
+                    ResetTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.AddTriangle:
-                    AddTransformAction (gContext);
+                    AddTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.CloneTriangle:
-                    CloneTransformAction (gContext);
+                    CloneTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.DeleteTriangle:
-                    RemoveTransformAction (gContext);
+                    RemoveTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.RotateRight:
-                    RRotateTransformAction (gContext);
+                    RRotateTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.RotateLeft:
-                    LRotateTransformAction (gContext);
+                    LRotateTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.WorldRotateRight:
@@ -1263,11 +1263,11 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                     break;
 
                 case ContextMenuItem.FlipH:
-                    HFlipTransformAction (gContext);
+                    HFlipTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.FlipV:
-                    VFlipTransformAction (gContext);
+                    VFlipTransformAction (contextGroup);
                     break;
 
                 case ContextMenuItem.WorldFlipH:
@@ -1481,7 +1481,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             }
 
             Vector delta = (v - _previousMouseLocation);
-            Vector _deltaTransformed = new Vector (delta.X, delta.Y);
+            Vector deltaTransformed = new Vector (delta.X, delta.Y);
 
             // The first move of each drag picks the dominant axis for the Shift constraint. A
             // mostly horizontal start locks Y to the starting F. A mostly vertical start locks X
@@ -1554,8 +1554,8 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 case MouseInputMode.PanCamera:
                     // Panning adds pixel deltas directly to the camera offset, independent of
                     // zoom.
-                    CameraOffsetX += _deltaTransformed.X;
-                    CameraOffsetY += _deltaTransformed.Y;
+                    CameraOffsetX += deltaTransformed.X;
+                    CameraOffsetY += deltaTransformed.Y;
                     break;
 
                 case MouseInputMode.MoveVertex:

@@ -25,7 +25,7 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
 
         private double _cX, _cY, _cA, _cB;
 
-        private double _cS = 1;
+        private double _cameraScale = 1;
 
         private double _A;
         private double _B;
@@ -165,10 +165,10 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
             _vertexLabels[1] = new Controls.Label();
             _vertexLabels[2] = new Controls.Label();
 
-            for(int cxo = 0; cxo < 3; cxo++) {
-                _vertexDots[cxo].Width = _vertexRadius;
-                _vertexDots[cxo].Height = _vertexDots[cxo].Width;
-                _vertexDots[cxo].StrokeThickness = 0.5;
+            for(int vertexIndex = 0; vertexIndex < 3; vertexIndex++) {
+                _vertexDots[vertexIndex].Width = _vertexRadius;
+                _vertexDots[vertexIndex].Height = _vertexDots[vertexIndex].Width;
+                _vertexDots[vertexIndex].StrokeThickness = 0.5;
             }
 
             _originLineX = new Shapes.Line();
@@ -337,17 +337,17 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
                     return;
                 }
                 for(int dataPos = 0; dataPos < dataCols.Length; dataPos++) {
-                    double dpCurr = Core.Helpers.LocaleStringToDouble(dataCols[dataPos]);
+                    double currentValue = Core.Helpers.LocaleStringToDouble(dataCols[dataPos]);
                     // A NaN result is taken as an unparsable column.
-                    if(double.IsNaN(dpCurr) == false) {
+                    if(double.IsNaN(currentValue) == false) {
                         double multiplier = apophysis ? -1 : 1;
                         switch(dataPos) {
-                        case 0: this._A = dpCurr; break;
-                        case 1: this._D = multiplier * dpCurr; break;
-                        case 2: this._B = multiplier * dpCurr; break;
-                        case 3: this._E = dpCurr; break;
-                        case 4: this._C = dpCurr; break;
-                        case 5: this._F = multiplier * dpCurr; break;
+                        case 0: this._A = currentValue; break;
+                        case 1: this._D = multiplier * currentValue; break;
+                        case 2: this._B = multiplier * currentValue; break;
+                        case 3: this._E = currentValue; break;
+                        case 4: this._C = currentValue; break;
+                        case 5: this._F = multiplier * currentValue; break;
                         default: parseError = true; return;
                         }
                     }
@@ -398,8 +398,8 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
         /// </summary>
         private void TranslateVertex(Vertex vertex, Vector delta) {
             Vector gridDelta = new Vector(
-                        StaticUIToGridCoordinate(delta.X, this._cS, 0, 0),
-                        -StaticUIToGridCoordinate(delta.Y, this._cS, 0, 0));
+                        StaticUIToGridCoordinate(delta.X, this._cameraScale, 0, 0),
+                        -StaticUIToGridCoordinate(delta.Y, this._cameraScale, 0, 0));
 
             switch(vertex) {
                 case Vertex.O: _C += gridDelta.X; _F += gridDelta.Y; break;
@@ -417,10 +417,10 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
 
         internal void UpdateCamera(double scaleFactor) { UpdateCamera(_cX, _cY, scaleFactor); }
 
-        internal void UpdateCamera(double offsetX, double offsetY) { UpdateCamera(offsetX, offsetY, _cS); }
+        internal void UpdateCamera(double offsetX, double offsetY) { UpdateCamera(offsetX, offsetY, _cameraScale); }
 
         internal void UpdateCamera(double offsetX, double offsetY, double scaleFactor) {
-            this._cS = scaleFactor;
+            this._cameraScale = scaleFactor;
             _cX = offsetX;
             _cY = offsetY;
             this.RecalculateVisuals();
@@ -501,13 +501,13 @@ namespace Metaphysis.Frontend.MainApplication.Helpers {
         /// The mapping is scale × 100 × value + camera offset + canvas center, with y negated.
         /// Example: scale 1, offsets 0, center (400, 300) maps grid (1, 1) to (500, 200).
         /// </summary>
-        internal double GridToUICoordinateX(double x) { return StaticGridToUICoordinate(x, this._cS, _cX, _cA); }
+        internal double GridToUICoordinateX(double x) { return StaticGridToUICoordinate(x, this._cameraScale, _cX, _cA); }
 
-        internal double GridToUICoordinateY(double y) { return StaticGridToUICoordinate(-y, this._cS, _cY, _cB); }
+        internal double GridToUICoordinateY(double y) { return StaticGridToUICoordinate(-y, this._cameraScale, _cY, _cB); }
 
-        internal double UIToGridCoordinateX(double x) { return StaticUIToGridCoordinate(x, this._cS, _cX, _cA); }
+        internal double UIToGridCoordinateX(double x) { return StaticUIToGridCoordinate(x, this._cameraScale, _cX, _cA); }
 
-        internal double UIToGridCoordinateY(double y) { return -StaticUIToGridCoordinate(y, this._cS, _cY, _cB); }
+        internal double UIToGridCoordinateY(double y) { return -StaticUIToGridCoordinate(y, this._cameraScale, _cY, _cB); }
 
         internal static double StaticGridToUICoordinate(double coord, double scale, double offset, double origin) { return scale * _baseScale * coord + offset + origin; }
 

@@ -328,15 +328,14 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 // The label shows the change since mouse down, rounded to three places. A hue drag
                 // of 0.12345 reads "Hue: +0.123", and a negative change keeps its own minus sign.
                 // The prefix comes from the slider's Tag.
-                double num = (sender as Slider).Value - this._initialGradientSliderValue;
-                string str = (sender as Slider).Tag as string;
-                string item = $"{str}: {(num >= 0.0 ? "+" : "")}{Metaphysis.Core.Helpers.LocaleDoubleToString(Math.Round(num, 3))}";
-                GradientHistoryVisual visual1 = new GradientHistoryVisual(this._newColorMap, new string[] { item });
-                visual1.Hue = this.GradientHue.Value;
-                visual1.Saturation = this.GradientSaturation.Value;
-                visual1.Luminance = this.GradientLightness.Value;
-                visual1.Shift = this.GradientShift.Value;
-                GradientHistoryVisual visual = visual1;
+                double change = (sender as Slider).Value - this._initialGradientSliderValue;
+                string prefix = (sender as Slider).Tag as string;
+                string label = $"{prefix}: {(change >= 0.0 ? "+" : "")}{Metaphysis.Core.Helpers.LocaleDoubleToString(Math.Round(change, 3))}";
+                GradientHistoryVisual visual = new GradientHistoryVisual(this._newColorMap, new string[] { label });
+                visual.Hue = this.GradientHue.Value;
+                visual.Saturation = this.GradientSaturation.Value;
+                visual.Luminance = this.GradientLightness.Value;
+                visual.Shift = this.GradientShift.Value;
                 this.GradientHistory.Items.Insert(0, visual);
                 this._currentLayer.ColorMap = this._newColorMap;
                 // Selecting the new top entry would otherwise run the history handler, which rolls
@@ -364,16 +363,16 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 this._livePreviewGradient = new Color[this._initialGradient.Length];
                 // The difference since mouse down drives hue, saturation, lightness and shift, since
                 // the snapshot already holds the earlier edits.
-                double num = (sender as Slider).Value - this._initialGradientSliderValue;
+                double change = (sender as Slider).Value - this._initialGradientSliderValue;
                 if (sender == this.GradientShift)
                 {
                     // Shift rotates the colours by a fraction of the gradient length. With 256
                     // colours and a change of 0.25 the offset is 64, so colour 200 is taken from
                     // 264 % 256 = 8. With a change of -0.25, colour 10 comes from -54 + 256 = 202.
-                    int num2 = (int) (this._initialGradient.Length * num);
+                    int offset = (int) (this._initialGradient.Length * change);
                     for (int i = 0; i < this._initialGradient.Length; i++)
                     {
-                        int index = i + num2;
+                        int index = i + offset;
                         if (index < 0)
                         {
                             index = this._initialGradient.Length + index;
@@ -387,7 +386,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                     for (int j = 0; j < this._initialGradient.Length; j++)
                     {
                         Color color = this._initialGradient[j];
-                        HLSColor.AddHue(ref color, num);
+                        HLSColor.AddHue(ref color, change);
                         this._livePreviewGradient[j] = color;
                     }
                 }
@@ -395,27 +394,27 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                 {
                     for (int k = 0; k < this._initialGradient.Length; k++)
                     {
-                        Color color2 = this._initialGradient[k];
-                        HLSColor.AddSat(ref color2, num);
-                        this._livePreviewGradient[k] = color2;
+                        Color color = this._initialGradient[k];
+                        HLSColor.AddSat(ref color, change);
+                        this._livePreviewGradient[k] = color;
                     }
                 }
                 else if (sender == this.GradientLightness)
                 {
                     for (int m = 0; m < this._initialGradient.Length; m++)
                     {
-                        Color color3 = this._initialGradient[m];
-                        HLSColor.AddLum(ref color3, num);
-                        this._livePreviewGradient[m] = color3;
+                        Color color = this._initialGradient[m];
+                        HLSColor.AddLum(ref color, change);
+                        this._livePreviewGradient[m] = color;
                     }
                 }
                 // Each move replaces _newColorMap. The commit handler stores the last map built
                 // during the drag.
                 this._newColorMap = new MetaphysisColorMap();
                 this._newColorMap.Clear();
-                foreach (Color color4 in this._livePreviewGradient)
+                foreach (Color color in this._livePreviewGradient)
                 {
-                    this._newColorMap.Add(color4);
+                    this._newColorMap.Add(color);
                 }
                 this.GradientPreview.Background = this._newColorMap.GradientBrush;
             }
@@ -457,12 +456,12 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         /// </summary>
         private void OnEnhancePreviewClick(object sender, RoutedEventArgs e)
         {
-            int num2 = this._userPreviewQualityIndex + 1;
-            this._canFurtherEnhance = num2 < _previewQualities.Length;
+            int nextIndex = this._userPreviewQualityIndex + 1;
+            this._canFurtherEnhance = nextIndex < _previewQualities.Length;
             if (this._canFurtherEnhance)
             {
-                this.PreviewAt(_previewQualities[num2]);
-                this._userPreviewQualityIndex = num2;
+                this.PreviewAt(_previewQualities[nextIndex]);
+                this._userPreviewQualityIndex = nextIndex;
             }
         }
 
@@ -687,21 +686,21 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                     this.X0.ValueChanged += new RoutedPropertyChangedEventHandler<double>(this.OnCameraLivePreview);
                     break;
 
-                case 0x10:
+                case 16:
                     this.Y0 = (Slider) target;
                     this.Y0.PreviewMouseUp += new MouseButtonEventHandler(this.OnCameraCommit);
                     this.Y0.ValueChanged += new RoutedPropertyChangedEventHandler<double>(this.OnCameraLivePreview);
                     break;
 
-                case 0x11:
+                case 17:
                     this.CameraPreviewBackground = (Border) target;
                     break;
 
-                case 0x12:
+                case 18:
                     this.CameraPreview = (Image) target;
                     break;
 
-                case 0x13:
+                case 19:
                     this.EnhancePreview = (Button) target;
                     this.EnhancePreview.Click += new RoutedEventHandler(this.OnEnhancePreviewClick);
                     break;
@@ -710,28 +709,28 @@ namespace Metaphysis.Frontend.MainApplication.Controls
                     this.PreviewProgress = (ProgressBar) target;
                     break;
 
-                case 0x15:
+                case 21:
                     this.Zoom = (Slider) target;
                     this.Zoom.PreviewMouseUp += new MouseButtonEventHandler(this.OnCameraCommit);
                     this.Zoom.ValueChanged += new RoutedPropertyChangedEventHandler<double>(this.OnCameraLivePreview);
                     break;
 
-                case 0x16:
+                case 22:
                     this.Brightness = (Slider) target;
                     this.Brightness.PreviewMouseUp += new MouseButtonEventHandler(this.OnAdjustCommit);
                     break;
 
-                case 0x17:
+                case 23:
                     this.Gamma = (Slider) target;
                     this.Gamma.PreviewMouseUp += new MouseButtonEventHandler(this.OnAdjustCommit);
                     break;
 
-                case 0x18:
+                case 24:
                     this.GammaTreshold = (Slider) target;
                     this.GammaTreshold.PreviewMouseUp += new MouseButtonEventHandler(this.OnAdjustCommit);
                     break;
 
-                case 0x19:
+                case 25:
                     this.Vibrancy = (Slider) target;
                     this.Vibrancy.PreviewMouseUp += new MouseButtonEventHandler(this.OnAdjustCommit);
                     break;

@@ -432,24 +432,24 @@ namespace Metaphysis.Frontend.MainApplication.Controls
         {
             System.Drawing.Point ptCurrent = System.Windows.Forms.Cursor.Position;
             System.Drawing.Point ptRefined = new System.Drawing.Point(ptCurrent.X, ptCurrent.Y);
-            int windowmargin = (int)_windowBounds.Left;
-            int windowwidth = (int)_windowBounds.Right;
+            int windowLeft = (int)_windowBounds.Left;
+            int windowRight = (int)_windowBounds.Right;
 
 
             ptRefined.Y = (int)this.PointToScreen(new Point(0, ActualHeight / 2)).Y;
 
             avoidCalculateDelta = false;
-            if (ptRefined.X <= windowmargin)
+            if (ptRefined.X <= windowLeft)
             {
                 // Carries the overshoot across to the right side, 4 px inside, so the cursor does
                 // not land on the edge and wrap again at once.
-                ptRefined.X = windowwidth + (windowmargin - ptRefined.X) - 4;
+                ptRefined.X = windowRight + (windowLeft - ptRefined.X) - 4;
                 avoidCalculateDelta = true;
                 _totalAmountOfUnitsMoved--;
             }
-            else if (ptRefined.X >= windowwidth)
+            else if (ptRefined.X >= windowRight)
             {
-                ptRefined.X = windowmargin + 4;
+                ptRefined.X = windowLeft + 4;
                 avoidCalculateDelta = true;
                 _totalAmountOfUnitsMoved++;
             }
