@@ -170,7 +170,7 @@ namespace Metaphysis.Frontend.MainApplication.Controls
             // Progress is marshalled back onto the UI thread before the progress bar is touched.
             renderer.OnProgress += new OnProgressCallback((sender, progress) => base.Dispatcher.BeginInvoke(new ActionDelegate(delegate {
                 this.PreviewProgress.Value = progress;
-            }), new object[0]));
+            })));
             // The background takes the flame's pivot background colour, so the transparent parts
             // of the preview show what the final composition shows.
             renderer.OnComplete += delegate (object sender, EventArgs e) {

@@ -113,33 +113,33 @@ namespace Metaphysis.Frontend.MainApplication.Controls {
             lvVariations.Items.Clear();
             lvVariables.Items.Clear();
 
-            DraggableValueTextbox tmpDc;
+            DraggableValueTextbox valueBox;
 
             foreach (VariationBase v in TransformObject.PossibleVariations) {
-                tmpDc = new DraggableValueTextbox();
-                tmpDc.Caption = VariationBase.NameOf(v).ToLower();
-                tmpDc.SetBinding(UserControl.OpacityProperty, new System.Windows.Data.Binding("Value") { Source = tmpDc, Converter = new BinarySwitchConverter() });
-                tmpDc.Tag = VariationBase.NameOf(v);
-                tmpDc.ValueChanged += OnVariationChanged;
-                tmpDc.NumericAccurancy = 3;
-                tmpDc.Value = transform.VariationValueByName(VariationBase.NameOf(v));
-                tmpDc.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
-                lvVariations.Items.Add(tmpDc);
+                valueBox = new DraggableValueTextbox();
+                valueBox.Caption = VariationBase.NameOf(v).ToLower();
+                valueBox.SetBinding(UserControl.OpacityProperty, new System.Windows.Data.Binding("Value") { Source = valueBox, Converter = new BinarySwitchConverter() });
+                valueBox.Tag = VariationBase.NameOf(v);
+                valueBox.ValueChanged += OnVariationChanged;
+                valueBox.NumericAccurancy = 3;
+                valueBox.Value = transform.VariationValueByName(VariationBase.NameOf(v));
+                valueBox.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
+                lvVariations.Items.Add(valueBox);
             }
 
             foreach (String s in TransformObject.PossibleVariables) {
-                tmpDc = new DraggableValueTextbox();
+                valueBox = new DraggableValueTextbox();
                 // Doubling underscores keeps them visible where WPF reads a single underscore as
                 // an access-key marker.
-                tmpDc.Caption = s.ToLower().Replace("_", "__");
-                tmpDc.SetBinding(UserControl.OpacityProperty, new System.Windows.Data.Binding("Value") { Source = tmpDc, Converter = new BinarySwitchConverter(), ConverterParameter = transform.VariableDefaultByName(s) });
-                tmpDc.Tag = s;
-                tmpDc.ValueChanged += OnVariableChanged;
-                tmpDc.NumericAccurancy = 3;
-                tmpDc.Value = transform.VariableValueByName(s);
-                tmpDc.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
-                tmpDc.DefaultValue = transform.VariableDefaultByName(s);
-                lvVariables.Items.Add(tmpDc);
+                valueBox.Caption = s.ToLower().Replace("_", "__");
+                valueBox.SetBinding(UserControl.OpacityProperty, new System.Windows.Data.Binding("Value") { Source = valueBox, Converter = new BinarySwitchConverter(), ConverterParameter = transform.VariableDefaultByName(s) });
+                valueBox.Tag = s;
+                valueBox.ValueChanged += OnVariableChanged;
+                valueBox.NumericAccurancy = 3;
+                valueBox.Value = transform.VariableValueByName(s);
+                valueBox.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
+                valueBox.DefaultValue = transform.VariableDefaultByName(s);
+                lvVariables.Items.Add(valueBox);
             }
 
             UpdateListingSize();
