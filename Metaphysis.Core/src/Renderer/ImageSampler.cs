@@ -211,15 +211,15 @@ namespace Metaphysis.Core.Renderer
                         {
                             // Channels are written into the B,G,R slots in that order;
                             // checkNumPixels[2] is the y component.
-                            pixels[j * (_stride) + 4 * i + 0] = (byte)(Truncate(Math.Round(calculatedPixel * checkNumPixels[2] + highColorRatio * Math.Pow(checkNumPixels[2], gamma))));
-                            pixels[j * (_stride) + 4 * i + 1] = (byte)(Truncate(Math.Round(calculatedPixel * checkNumPixels[1] + highColorRatio * Math.Pow(checkNumPixels[1], gamma))));
-                            pixels[j * (_stride) + 4 * i + 2] = (byte)(Truncate(Math.Round(calculatedPixel * checkNumPixels[0] + highColorRatio * Math.Pow(checkNumPixels[0], gamma))));
+                            pixels[j * (_stride) + 4 * i + 0] = (byte)Truncate(Math.Round(calculatedPixel * checkNumPixels[2] + highColorRatio * Math.Pow(checkNumPixels[2], gamma)));
+                            pixels[j * (_stride) + 4 * i + 1] = (byte)Truncate(Math.Round(calculatedPixel * checkNumPixels[1] + highColorRatio * Math.Pow(checkNumPixels[1], gamma)));
+                            pixels[j * (_stride) + 4 * i + 2] = (byte)Truncate(Math.Round(calculatedPixel * checkNumPixels[0] + highColorRatio * Math.Pow(checkNumPixels[0], gamma)));
                         }
                         else
                         {
-                            pixels[j * (_stride) + 4 * i + 0] = (byte)(Truncate(Math.Round(calculatedPixel * checkNumPixels[2])));
-                            pixels[j * (_stride) + 4 * i + 1] = (byte)(Truncate(Math.Round(calculatedPixel * checkNumPixels[1])));
-                            pixels[j * (_stride) + 4 * i + 2] = (byte)(Truncate(Math.Round(calculatedPixel * checkNumPixels[0])));
+                            pixels[j * (_stride) + 4 * i + 0] = (byte)Truncate(Math.Round(calculatedPixel * checkNumPixels[2]));
+                            pixels[j * (_stride) + 4 * i + 1] = (byte)Truncate(Math.Round(calculatedPixel * checkNumPixels[1]));
+                            pixels[j * (_stride) + 4 * i + 2] = (byte)Truncate(Math.Round(calculatedPixel * checkNumPixels[0]));
                         }
                         pixels[j * (_stride) + 4 * i + 3] = (byte)(iAlpha);
                     }

@@ -890,8 +890,9 @@ namespace Metaphysis.Core.Renderer
 
                 //choose random transform
                 int tableSlot = random.Next(0, _chaosTableSize - 1);
-                // previousTransform holds the transform used in the previous iteration, so the next transform
-                // is drawn from that transform's table. The first draw uses transform 0's table.
+                // previousTransform holds the transform used in the previous iteration, so the next
+                // transform is drawn from that transform's table. The first draw uses transform 0's
+                // table.
                 int transformIndex = _currentLayer.Transforms[previousTransform].ChaosTable[tableSlot];
                 // A transform whose weighted targets sum to zero has -1 in its table: the chain
                 // starts over from transform 0's table.
